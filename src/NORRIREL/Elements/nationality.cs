@@ -1,0 +1,4 @@
+namespace NORRIREL.Elements
+{
+    public enum nationality { None, USN, RN, RAN, RNZN, DN, IJN, MIXED }
+}

@@ -1,0 +1,4 @@
+namespace NORRIREL.Elements
+{
+    public enum sides { None, Allies, Japan, Both }
+}

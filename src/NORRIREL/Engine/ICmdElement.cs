@@ -1,0 +1,10 @@
+using NORRIREL.Elements;
+
+namespace NORRIREL.Engine
+{
+    public interface ICmdElement
+    {
+        Element GetSubjectElement();
+        Element GetObjectElement();
+    }
+}

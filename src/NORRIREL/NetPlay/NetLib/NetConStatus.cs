@@ -1,0 +1,14 @@
+namespace NORRIREL.NetPlay.NetLib
+{
+    /// <summary>
+    /// Describes the current status of the connection
+    /// </summary>
+    public enum NetConnStatus
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Reconnecting,
+        Disconnecting,
+    }
+}

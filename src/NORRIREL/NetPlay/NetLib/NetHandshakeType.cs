@@ -1,0 +1,13 @@
+namespace NORRIREL.NetPlay.NetLib
+{
+    /// <summary>
+    /// Type of handshake message, used inside NetMsgType.Handshake packets
+    /// </summary>
+    internal enum NetHandshakeType : byte
+    {
+        Connect,
+        ConnectResponse,
+        ConnectionEstablished,
+        Disconnected
+    }
+}

@@ -1,0 +1,9 @@
+namespace NORRIREL.NetPlay.NetLib
+{
+    public enum NetOptimization
+    {
+        EmphasizeResponse,
+        Neutral,
+        EmphasizeBandwidth
+    }
+}
