@@ -580,7 +580,7 @@ namespace NORRIREL.Elements
             }
             
             // sides.Unknown == 0
-            if (child.side == sides.Unknown)
+            if (child.side == sides.None)
             {
                 child.side = this.side;
             }

@@ -12,7 +12,6 @@ using NORRIREL.Elements;
 using NORRIREL.Disp;
 using NORRIREL.Engine;
 using NORRIREL.Engine.Resolution;
-using NORRIREL.NetPlayDlgs;
 using NORRIREL.NetPlay.NetLib;
 
 namespace NORRIREL.NetPlay

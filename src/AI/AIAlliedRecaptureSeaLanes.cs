@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using NORRIREL.Elements;
-using NORRIREL.Engine.Movement;
 
 namespace NORRIREL.AI
 {

@@ -4,7 +4,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NORRIREL.Elements;
 using NORRIREL.Engine;
-using NORRIREL.Net;
 using Microsoft.Xna.Framework.Input;
 
 using System.Net;

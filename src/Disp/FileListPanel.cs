@@ -5,8 +5,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 
 using NORRIREL.Disp;
-using NORRIREL.Utils;
-using NORRIREL.Input;
 using NORRIREL.Elements;
 
 

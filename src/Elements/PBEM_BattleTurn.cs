@@ -20,8 +20,8 @@ namespace NORRIREL.Elements
         public uint _dayOfAction = 0;
         public uint _distOfAttackers = 0;
         public uint _distOfDefenders = 0;
-        public Location.ActionDecision _attackerAD = Location.ActionDecision.Stay;
-        public Location.ActionDecision _defenderAD = Location.ActionDecision.Stay;
+        public Location.ActionDecision _attackerAD = Location.ActionDecision.hold;
+        public Location.ActionDecision _defenderAD = Location.ActionDecision.hold;
         public uint _troopsFetched = 0;
         public uint _bombardmentDamage = 0;
         public bool _invasionSucceeded = false;

@@ -266,7 +266,7 @@ namespace NORRIREL.Engine
 
         public virtual void Draw(GameTime gameTime)
         {
-            spriteBatch.Begin();
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, theApp.GraphicsManager.GraphicsDevice.RenderState.Current, null);
 
             // draw "z-order 0" nodes
             if (_rootDispNode != null)

@@ -744,7 +744,7 @@ namespace NORRIREL
             }
         }
 
-        protected override void LoadGraphicsContent(bool loadAllContent)
+        protected virtual void LoadGraphicsContent(bool loadAllContent)
         {
             try
             {
@@ -779,7 +779,7 @@ namespace NORRIREL
             }
         }
 
-        protected override void UnloadGraphicsContent(bool unloadAllContent)
+        protected virtual void UnloadGraphicsContent(bool unloadAllContent)
         {
             if (unloadAllContent)
             {

@@ -688,7 +688,7 @@ namespace NORRIREL
             {
                 // load the default standard scenario
                 TagFactory parser = new TagFactory();
-                string filePath = overrideWorkingDir + @"content\Scenarios\standard.xml";
+                string filePath = overrideWorkingDir + @"content/Scenarios/standard.xml";
                 Element elem = parser.Parse(filePath);
                 if (elem != null)
                 {

@@ -545,15 +545,15 @@ namespace NORRIREL
                 {
                     Directory.CreateDirectory(directory);
 
-                    string sourcePath = overrideWorkingDir + @"content\Scenarios\standard.xml";
+                    string sourcePath = overrideWorkingDir + @"content/Scenarios/standard.xml";
                     string destPath = Path.Combine(directory, "standard.xml");
                     File.Copy(sourcePath, destPath);
 
-                    sourcePath = overrideWorkingDir + @"content\Scenarios\AfterInfamy.xml";
+                    sourcePath = overrideWorkingDir + @"content/Scenarios/AfterInfamy.xml";
                     destPath = Path.Combine(directory, "AfterInfamy.xml");
                     File.Copy(sourcePath, destPath);
 
-                    sourcePath = overrideWorkingDir + @"content\Scenarios\NoSleep.xml";
+                    sourcePath = overrideWorkingDir + @"content/Scenarios/NoSleep.xml";
                     destPath = Path.Combine(directory, "NoSleep.xml");
                     File.Copy(sourcePath, destPath);
                 }
@@ -1045,7 +1045,7 @@ namespace NORRIREL
             {
                 // load the default standard scenario
                 TagFactory parser = new TagFactory();
-                string filePath = overrideWorkingDir + @"content\Scenarios\standard.xml";
+                string filePath = overrideWorkingDir + @"content/Scenarios/standard.xml";
                 Element elem = parser.Parse(filePath);
                 if (elem != null)
                 {
@@ -1350,7 +1350,7 @@ namespace NORRIREL
             {
                 // load the default standard scenario
                 TagFactory parser = new TagFactory();
-                string filePath = overrideWorkingDir + @"content\Scenarios\standard.xml";
+                string filePath = overrideWorkingDir + @"content/Scenarios/standard.xml";
                 Element elem = parser.Parse(filePath);
                 if (elem != null)
                 {

@@ -17,13 +17,13 @@ namespace NORRIREL
         {
             Process currentprocess = Process.GetCurrentProcess();
             Assembly myproc = Assembly.GetExecutingAssembly();
-            string processname = myproc.CodeBase;
+            string processname = myproc.Location;
             string folderPath = Path.GetDirectoryName(processname);
             string logPath = "";
             if (args != null)
             {
                 if (args.Length > 0) 
-                    logPath = folderPath + "\\";
+                    logPath = folderPath + Path.DirectorySeparatorChar;
             }
 
             using (WPP game = new WPP(logPath))

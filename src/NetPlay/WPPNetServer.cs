@@ -4,10 +4,9 @@ using System.Net;
 using NORRIREL;
 using NORRIREL.NetPlay.NetLib;
 using NORRIREL.Elements;
-using NORRIREL.UI;
 using NORRIREL.Engine;
 using NORRIREL.Engine.Resolution;
-using NORRIREL.Elements.Location;
+using static NORRIREL.Elements.Location;
 using System.IO;
 using System.Diagnostics;
 

@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using NORRIREL.Elements;
-using NORRIREL.Config;
 using NORRIREL.Disp;
 
 namespace NORRIREL.Engine

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
-using NORRIREL.Utils;
 
 namespace NORRIREL.Engine
 {

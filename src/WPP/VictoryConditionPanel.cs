@@ -2,11 +2,10 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
-using NORRIREL.Utils;
 
 namespace NORRIREL.Engine
 {
-	public class VictoryConditionPanel : NORRIREL.Disp.Menu
+	public class VictoryConditionPanel : NORRIREL.Engine.Menu
 	{
 		protected NORRIREL.Elements.GameNode gameNode;
 

@@ -3,10 +3,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 using NORRIREL.Elements;
-using NORRIREL.Config;
 using NORRIREL.Disp;
 
-using NetServ;
 
 namespace NORRIREL.Engine
 {

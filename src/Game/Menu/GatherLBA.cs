@@ -6,6 +6,7 @@ using NORRIREL.Elements;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
+using static NORRIREL.WPP;
 
 
 namespace NORRIREL.Engine

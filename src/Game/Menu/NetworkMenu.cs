@@ -1,4 +1,4 @@
-using WPP;
+using static NORRIREL.WPP;
 using NORRIREL.Disp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;

@@ -1,5 +1,5 @@
 using System;
-using WPP;
+using static NORRIREL.WPP;
 using NORRIREL.Disp;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;

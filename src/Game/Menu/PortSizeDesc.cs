@@ -1,4 +1,4 @@
-using WPP;
+using static NORRIREL.WPP;
 using NORRIREL.Elements;
 using NORRIREL.Disp;
 using Microsoft.Xna.Framework;

@@ -4,7 +4,7 @@ using NORRIREL.Engine;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using WPP;
+using static NORRIREL.WPP;
 
 
 namespace NORRIREL.Disp

@@ -105,11 +105,10 @@ namespace NORRIREL.Disp
                                     AspectRatio, 0.1f, 10);
 
             // Create the vertex declaration
-            vertexDeclaration = new VertexDeclaration(theApp.GraphicsManager.GraphicsDevice, VertexPositionNormalTexture.VertexElements);
-            theApp.GraphicsManager.GraphicsDevice.VertexDeclaration = vertexDeclaration;
+            vertexDeclaration = VertexPositionNormalTexture.VertexDeclaration;
 
             // Create and initialize our effect object.
-            basicEffect = new BasicEffect(theApp.GraphicsManager.GraphicsDevice, null);
+            basicEffect = new BasicEffect(theApp.GraphicsManager.GraphicsDevice);
             basicEffect.DiffuseColor = new Vector3(1, 1, 1);
             basicEffect.Alpha = 1;
             basicEffect.AmbientLightColor = new Vector3(1, 1, 1);
@@ -311,7 +310,7 @@ namespace NORRIREL.Disp
             theApp.GraphicsManager.GraphicsDevice.RenderState.StencilFunction = CompareFunction.Equal;
 
             // draw the overlay only where the stencil buffer was marked
-            spriteBatch.Begin();
+            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, theApp.GraphicsManager.GraphicsDevice.RenderState.Current, null);
             Color shade = new Color(255, 255, 255, 92); // .36(my alpha)
 
             if (_numFrames > 0)

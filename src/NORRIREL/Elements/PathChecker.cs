@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NORRIREL.Utility;
 using NORRIREL.AI.AStar;
 
 namespace NORRIREL.Elements

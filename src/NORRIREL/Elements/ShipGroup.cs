@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using NORRIREL.Engine;
-using NORRIREL.Util;
 
 namespace NORRIREL.Elements
 {
@@ -312,7 +311,7 @@ namespace NORRIREL.Elements
             throw (new NotImplementedException("ShipGroup doesnt implement RemoveAt"));
         }
 
-        Ship IList<Ship>.this[int index]
+        public Ship this[int index]
         {
             get
             {
@@ -336,7 +335,7 @@ namespace NORRIREL.Elements
             set { ships.AddLast(value); }
         }
 
-        void ICollection<Ship>.Add(Ship item)
+        public void Add(Ship item)
         {
             if (item != null)
             {
@@ -389,7 +388,7 @@ namespace NORRIREL.Elements
             throw (new NotImplementedException("ShipGroup doesnt implement CopyTo"));
         }
 
-        bool ICollection<Ship>.Remove(Ship item)
+        public bool Remove(Ship item)
         {
             if (item != null) { item.currentGroup = null; }
             bool rtnVal = ships.Remove(item);

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
-using WPP;
+using static NORRIREL.WPP;
 
 #endregion
 

@@ -3,6 +3,7 @@ namespace NORRIREL.NetPlay
     public enum NetProtocolMsgType : byte
     {
         Unknown 		= 0,
+        Undefined 		= Unknown,
         RequestResend 		= 1,
         UnableToResend 		= 2,
         SequenceRecieved	= 3,

@@ -79,7 +79,7 @@ namespace NORRIREL.Engine.Resolution
 			bool bJapaneseShipsPresent, bAlliedShipsPresent;
 
 			Location.ForcesPresent defenderPresent = _location.DefenderForcesPresent();
-			bJapaneseShipsPresent = !(defenderPresent == Location.ForcesPresent.neither || defenderPresent == Location.ForcesPresent.LBAOnly);
+			bJapaneseShipsPresent = !(defenderPresent == Location.ForcesPresent.none || defenderPresent == Location.ForcesPresent.LBAOnly);
 			Location.ForcesPresent attackerPresent = _location.AttackerForcesPresent();
 			bAlliedShipsPresent = !(attackerPresent == Location.ForcesPresent.none);
 
@@ -145,7 +145,7 @@ namespace NORRIREL.Engine.Resolution
 		protected void OnFirstUpdateToCreatePBEM()
 		{
 			base.OnFirstUpdate();
-			Utils.Utils util = new Utils.Utils(_gameNode.theApp);
+			Utils util = new Utils(_gameNode.theApp);
 			SortedShipList alliesPresent = _location.ShipsPresentForSide( sides.Allies );
 			SortedShipList JapanPresent = _location.ShipsPresentForSide( sides.Japan );
 

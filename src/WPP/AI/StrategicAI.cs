@@ -1845,7 +1845,7 @@ namespace NORRIREL.AI
             SortedList<double, Location> possibles = new SortedList<double, Location>();
             LocationList allLocs = _gn.GetLocationList();
             uint uMaxFuel = (uint)(bRequireTransports ? 4600 : 12000);
-            AStar pathFinder = new AStar();
+            AStar.AStar pathFinder = new AStar.AStar();
             double dFriendlyAirFactors = 0;
             foreach (Location locSrc in allLocs)
             {
@@ -2054,7 +2054,7 @@ namespace NORRIREL.AI
                                                               locmove,
                                                               uMaxFuel);
                         // a new pather for each check, so one bad path find can't spoil the rest
-                        AStar pathFinder = new AStar();
+                        AStar.AStar pathFinder = new AStar.AStar();
                         List <IPathable> path = pathFinder.FindPath(locmove, locDst, checker);
                         if (path != null)
                         {
@@ -2115,7 +2115,7 @@ namespace NORRIREL.AI
         {
             Location locRetVal = null;
             PathChecker checker = new PathChecker(_sideToPlanFor, locStart, 12000);
-            AStar pathFinder = new AStar();
+            AStar.AStar pathFinder = new AStar.AStar();
             List<IPathable> path = pathFinder.FindPath(locStart, locDest, checker);
             if (path == null)
             {
@@ -2873,7 +2873,7 @@ namespace NORRIREL.AI
             PathChecker checker = new PathChecker(_sideToPlanFor,
                                                   locSrc,
                                                   uMaxFuel);
-            AStar pathFinder = new AStar();
+            AStar.AStar pathFinder = new AStar.AStar();
             List<IPathable> path = pathFinder.FindPath(locSrc, locTarget, checker);
             if (path != null)
             {

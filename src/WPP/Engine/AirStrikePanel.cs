@@ -348,7 +348,7 @@ namespace NORRIREL.Engine
 
         nationality CalcForceNationality(nationality curNat, nationality shipNat)
         {
-            if (curNat == nationality.NONE)
+            if (curNat == nationality.None)
             {
                 return shipNat;
             }

@@ -61,7 +61,7 @@ namespace NORRIREL.Engine
 			showfileButton.DispRect = new Rectangle( bl, _resumeButtonYPos, ButtontWidth - 140, _buttonHeight );
 			showfileButton.Text = "Show Folder";
 			showfileButton.Picture = theApp.GameContent.Load<Microsoft.Xna.Framework.Graphics.Texture2D>( "Content\\Backgrounds\\NewButtonBack" );
-			showfileButton.PictureColor = Microsoft.Xna.Framework.Graphics.Color.White;
+			showfileButton.PictureColor = Microsoft.Xna.Framework.Color.White;
 			showfileButton.AlwaysUseNormalColorForPicture = true;
 			showfileButton.NormalColor = theApp.MenuNormalColor;
 			showfileButton.HighlightColor = theApp.MenuHighlightColor;
@@ -77,7 +77,7 @@ namespace NORRIREL.Engine
 			resumeButton.DispRect = new Rectangle( 2 * bl + ButtontWidth - 140, _resumeButtonYPos, ButtontWidth - 140, _buttonHeight );
 			resumeButton.Text = "Resume";
 			resumeButton.Picture = theApp.GameContent.Load<Microsoft.Xna.Framework.Graphics.Texture2D>( "Content\\Backgrounds\\NewButtonBack" );
-			resumeButton.PictureColor = Microsoft.Xna.Framework.Graphics.Color.White;
+			resumeButton.PictureColor = Microsoft.Xna.Framework.Color.White;
 			resumeButton.AlwaysUseNormalColorForPicture = true;
 			resumeButton.NormalColor = theApp.MenuNormalColor;
 			resumeButton.HighlightColor = theApp.MenuHighlightColor;
@@ -95,6 +95,7 @@ namespace NORRIREL.Engine
 			filePath = System.IO.Path.GetDirectoryName( filePath );
 			Process explorer = new Process();
 			explorer.StartInfo.FileName = filePath;
+			explorer.StartInfo.UseShellExecute = true;
 			explorer.Start();
 
 			OnMenuOut();

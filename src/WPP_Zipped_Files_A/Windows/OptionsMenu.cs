@@ -1,7 +1,6 @@
 #region Namespaces
 
 using Microsoft.Xna.Framework;
-using NORRIREL.GrfxText;
 using NORRIREL.Elements;
 
 #endregion

@@ -1,4 +1,4 @@
-using WPP;
+using static NORRIREL.WPP;
 
 namespace NORRIREL.Elements
 {

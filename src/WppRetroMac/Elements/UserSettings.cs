@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Xml;
-using WPP;
+using static NORRIREL.WPP;
 
 namespace NORRIREL.Elements
 {

@@ -6,6 +6,7 @@ namespace NORRIREL.NetPlay.NetLib
     public enum NetConnStatus
     {
         Disconnected,
+        NotConnected = Disconnected,
         Connecting,
         Connected,
         Reconnecting,

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using NORRIREL.Elements;
 using NORRIREL.Disp;
-using CommandID = OBVITEC.CommandID;
+using CommandID = NORRIREL.WPP.CommandID;
 
 namespace NORRIREL.Engine
 {

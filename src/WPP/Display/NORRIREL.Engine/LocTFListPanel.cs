@@ -1,6 +1,5 @@
 using NORRIREL.Disp;
 using NORRIREL.Elements;
-using NORRIREL.util;
 
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

@@ -269,7 +269,7 @@ namespace NORRIREL.Engine
         /// </summary>
         protected void SetShipDisplays(sides side)
         {
-            if (side == sides.NEUTRAL)
+            if (side == sides.None)
                 side = _side;
 
             if (side == sides.Allies)

@@ -618,7 +618,7 @@ namespace NORRIREL.Engine
         {
             if (InitForPBEM)
             {
-                PathToEnumerate = this._container.Path + "\\PBEM";    
+                PathToEnumerate = System.IO.Path.Combine(this._container.Path, "PBEM");    
             }
             else
             {

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using WPP;
+using static NORRIREL.WPP;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
 using Microsoft.Xna.Framework;

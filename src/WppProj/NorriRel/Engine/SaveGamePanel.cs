@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-using NORRIREL.Startup;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
 

@@ -321,7 +321,7 @@ namespace NORRIREL.Disp
                         {
                             spriteBatch.End();
                             StenciledOverlay.DrawStencil(spriteBatch);
-                            spriteBatch.Begin();
+                            spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied, null, spriteBatch.GraphicsDevice.RenderState.Current, null);
                         }
                     }
                     catch (System.Exception)

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using NORRIREL.Engine;
-using NORRIREL.Engine.MapNodes;
 using NORRIREL.Elements;
 using NORRIREL.Disp;
 

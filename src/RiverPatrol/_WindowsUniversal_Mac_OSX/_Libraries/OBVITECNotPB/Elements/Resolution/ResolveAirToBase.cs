@@ -1,10 +1,9 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using OBVITEC;
+using static NORRIREL.WPP;
 using NORRIREL.Elements;
 using NORRIREL.Engine;
-using NORRIREL.Engine.MapNodes;
 using NORRIREL.Disp;
 
 namespace NORRIREL.Engine.Resolution

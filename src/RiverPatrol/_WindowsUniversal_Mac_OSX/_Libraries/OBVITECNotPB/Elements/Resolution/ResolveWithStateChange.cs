@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using NORRIREL.Engine.MapNodes;
 using NORRIREL.Elements;
 
 namespace NORRIREL.Engine.Resolution

@@ -12,7 +12,7 @@ namespace NORRIREL.Engine
 	/// </summary>
 	public class ShipButton : DispButton {
 
-            protected NORRIREL.Engine.WPP theApp;
+            protected NORRIREL.WPP theApp;
             protected bool _useNameBackground;
             public ShipGrid ParentGrid;
 
@@ -57,7 +57,7 @@ namespace NORRIREL.Engine
             /// <summary>
             /// Initialize the ship element
             /// </summary>
-            public ShipButton(NORRIREL.Engine.WPP app)
+            public ShipButton(NORRIREL.WPP app)
             {
 
                 theApp = app;
@@ -255,7 +255,7 @@ namespace NORRIREL.Engine
                     if (_useNameBackground)
                     {
                         _NameDispNode.Picture = theApp.BlueGradient1Texture;
-                        _NameDispNode.PictureColor = new Microsoft.Xna.Framework.Graphics.Color(255, 255, 255, 190);
+                        _NameDispNode.PictureColor = new Microsoft.Xna.Framework.Color(255, 255, 255, 190);
                     }
                     else
                     {
