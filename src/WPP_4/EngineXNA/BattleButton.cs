@@ -83,7 +83,7 @@ namespace NORRIREL.Engine
 			_IJNTransports.DispRect = new Rectangle(5, 55, 45, 17);
 			_IJNTransports.Font = this.theApp.NormalFont;
 			_IJNTransports.TextAlign = DispNode.Alignment.Center;
-			_IJNTransports.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNTT");
+			_IJNTransports.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNTT");
 			_IJNTransports.IsVisible = false;
 			this.AddChild(_IJNTransports);
 
@@ -93,7 +93,7 @@ namespace NORRIREL.Engine
 			_AlliedTransports.DispRect = new Rectangle(150, 55, 45, 17);
 			_AlliedTransports.Font = this.theApp.NormalFont;
 			_AlliedTransports.TextAlign = DispNode.Alignment.Center;
-			_AlliedTransports.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNTT");
+			_AlliedTransports.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNTT");
 			_AlliedTransports.IsVisible = false;
 			this.AddChild(_AlliedTransports);
 		}
@@ -132,34 +132,34 @@ namespace NORRIREL.Engine
 				#region Ship Type Display
 				if (_battle.bIJNCV)
 				{
-					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNCV");
+					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNCV");
 					_IJNShips.IsVisible = true;
 				}
 				else if (_battle.bIJNBB)
 				{
-					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNBB");
+					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNBB");
 					_IJNShips.IsVisible = true;
 				}
 				else if (_battle.bIJNCA)
 				{
-					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNCA");
+					_IJNShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNCA");
 					_IJNShips.IsVisible = true;
 				}
 				else { _IJNShips.IsVisible = false; }
 
 				if (_battle.bAlliedCV)
 				{
-					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNCV");
+					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNCV");
 					_AlliedShips.IsVisible = true;
 				}
 				else if (_battle.bAlliedBB)
 				{
-					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNBB");
+					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNBB");
 					_AlliedShips.IsVisible = true;
 				}
 				else if (_battle.bAlliedCA)
 				{
-					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNCA");
+					_AlliedShips.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNCA");
 					_AlliedShips.IsVisible = true;
 				}
 				else { _AlliedShips.IsVisible = false; }

@@ -14,7 +14,7 @@ namespace NORRIREL.Engine.Resolution
         }
 
         public WrapTurn(GameNode gn)
-            : base("WrapTurn", gn)
+            : base("WrapTurn")
         {
             _gameNode = gn;
         }
@@ -134,7 +134,7 @@ namespace NORRIREL.Engine.Resolution
 
                             if (loc.RaidedThisTurn && !loc.InvasionAllowed)
                             {
-                                if ((loc.side != sides.Japan || _gameNode.CurrentBomberBases() == 0)
+                                if ((loc.side != sides.Japan || _gameNode.CurrentBomberBases(true) == 0)
                                     && !IsNetClient && loc.PatrolRequired == 0)
                                 {
                                     loc.PatrolRequired = (uint)(1.0 + _gameNode.BellCurve2Dice() * 4.9);
@@ -144,7 +144,7 @@ namespace NORRIREL.Engine.Resolution
                             {
                                 if (loc.PatrolRequired > 0)
                                 {
-                                    if (loc.side != sides.Japan || _gameNode.CurrentBomberBases() == 0)
+                                    if (loc.side != sides.Japan || _gameNode.CurrentBomberBases(true) == 0)
                                     {
                                         loc.PatrolRequired--;
                                     }
@@ -575,12 +575,12 @@ namespace NORRIREL.Engine.Resolution
 
                 if (oob.side == sides.Japan)
                 {
-                    if (_gameNode.OilSupplyChange(yearlyValue: true) < 0)
+                    if (_gameNode.OilSupplyChange(true) < 0)
                     {
                         if (_gameNode.OilScore < 4)
                         {
                             future = 1;
-                            todo += (uint)Math.Abs(_gameNode.OilSupplyChange(yearlyValue: true)); 
+                            todo += (uint)Math.Abs(_gameNode.OilSupplyChange(true)); 
                         }
                         else if (_gameNode.OilScore < 20)
                         {
@@ -594,7 +594,7 @@ namespace NORRIREL.Engine.Resolution
                         }
                     }
 
-                    if (_gameNode.CurrentBomberBases(chkJapanese: true) > 0)
+                    if (_gameNode.CurrentBomberBases(true) > 0)
                     {
                         if (_gameNode.StrategicBombingScore > 15)
                         {

@@ -278,19 +278,19 @@ namespace NORRIREL.Engine
 
                 if (_cv != null)
                 {
-                    _cv.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNCV");
+                    _cv.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNCV");
                 }
                 if (_bb != null)
                 {
-                    _bb.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNBB");
+                    _bb.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNBB");
                 }
                 if (_ca != null)
                 {
-                    _ca.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNCA");
+                    _ca.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNCA");
                 }
                 if (_lst != null)
                 {
-                    _lst.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\USNTT");
+                    _lst.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\USNTT");
                 }
             }
             else
@@ -299,19 +299,19 @@ namespace NORRIREL.Engine
 
                 if (_cv != null)
                 {
-                    _cv.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNCV");
+                    _cv.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNCV");
                 }
                 if (_bb != null)
                 {
-                    _bb.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNBB");
+                    _bb.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNBB");
                 }
                 if (_ca != null)
                 {
-                    _ca.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNCA");
+                    _ca.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNCA");
                 }
                 if (_lst != null)
                 {
-                    _lst.Picture = theApp.Content.Load<Texture2D>("Content\\graphics\\IJNTT");
+                    _lst.Picture = theApp.Content.Load<Texture2D>("Content\\Graphics\\IJNTT");
                 }
             }
         }
