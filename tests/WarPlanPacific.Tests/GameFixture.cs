@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using NORRIREL;
+using NORRIREL.Engine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,6 +25,27 @@ namespace WarPlanPacific.Tests
             Game.RunOneFrame();
         }
 
+        /// <summary>The game's current State (WPP.curState).</summary>
+        public State CurState => Priv.Get<State>(Game, "curState");
+
+        /// <summary>The panel on top of the current State's panel stack, or null.</summary>
+        public Panel TopPanel
+        {
+            get
+            {
+                var stack = Priv.Get<System.Collections.Generic.Stack<Panel>>(CurState, "_MenuStack");
+                return stack.Count > 0 ? stack.Peek() : null;
+            }
+        }
+
+        /// <summary>Back to the main menu with no game, as "Main Menu" after a game does.</summary>
+        public MainMenu ToMainMenu()
+        {
+            Game.GotoSplashScreen();
+            Frames(2);
+            return Assert.IsType<MainMenu>(TopPanel);
+        }
+
         /// <summary>Runs the game loop for n frames.</summary>
         public void Frames(int n)
         {
@@ -34,6 +56,34 @@ namespace WarPlanPacific.Tests
         {
             Game.Dispose();
             try { Directory.Delete(DataHome, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>Reads and writes the game's non-public members, for tests only.</summary>
+    public static class Priv
+    {
+        const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+
+        static System.Reflection.FieldInfo Field(Type t, string name)
+        {
+            for (; t != null; t = t.BaseType)
+            {
+                var f = t.GetField(name, All);
+                if (f != null) return f;
+            }
+            throw new MissingFieldException(name);
+        }
+
+        public static T Get<T>(object o, string name) => (T)Field(o.GetType(), name).GetValue(o);
+        public static void Set(object o, string name, object value) => Field(o.GetType(), name).SetValue(o, value);
+        public static object Call(object o, string name, params object[] args)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                var m = t.GetMethod(name, All | System.Reflection.BindingFlags.DeclaredOnly);
+                if (m != null) return m.Invoke(o, args);
+            }
+            throw new MissingMethodException(name);
         }
     }
 
