@@ -220,6 +220,7 @@ namespace NORRIREL.Engine
                     DispNode hitTestNode;
 
                     Point ptMouse = new Point( mouseState.X, mouseState.Y );
+                    DispNode capturedNode = _mouseCaptureNode;
                     if (_mouseCaptureNode != null)
                     {
                         // send the mouse input to the node with mouse-off capture
@@ -254,6 +255,10 @@ namespace NORRIREL.Engine
                           mouseState.RightButton == ButtonState.Pressed,
                           gamepad1State
                         );
+                        // the node holding the mouse let it go: the node now under the mouse gets the same input
+                        DispNode underMouse = (capturedNode != null && _mouseCaptureNode == null && _overrideHitTestTarget == null) ? _rootDispNode.HitTest(ptMouse, null) : null;
+                        if (underMouse != null && underMouse != capturedNode)
+                            underMouse.HandleInput(gameTime, kbdState, ptMouse, mouseState.LeftButton == ButtonState.Pressed, mouseState.RightButton == ButtonState.Pressed, gamepad1State);
                     }
                 }
 

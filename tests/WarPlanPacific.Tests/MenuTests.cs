@@ -2,6 +2,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using NORRIREL;
 using NORRIREL.Engine;
+using NORRIREL.Parser;
 using Xunit;
 
 namespace WarPlanPacific.Tests
@@ -25,6 +26,80 @@ namespace WarPlanPacific.Tests
             main.OnCommand(Point.Zero, WPP.CommandID.NewGame, null, null);
             _f.Frames(1);
             Assert.IsType<NewGameMenu>(_f.TopPanel);
+        }
+
+        [Fact]
+        public void NewGameWithAnUnsavedGameAsksToAbandon()
+        {
+            _f.Game.StartNewLocalGame(NORRIREL.Elements.sides.Allies, null);
+            _f.Frames(1);
+            _f.Game.ActiveGame.unsaved = true;
+            var main = new MainMenu(_f.Game);
+            main.Initialize();
+            _f.CurState.OpenStackedPanel(main);
+
+            main.OnCommand(Point.Zero, WPP.CommandID.NewGame, null, null);
+            var ask = Assert.IsType<AbandonGamePanel>(_f.TopPanel);
+            ask.OnCommand(Point.Zero, WPP.CommandID.ConfirmNo, null, null);
+            Assert.True(_f.Game.ActiveGame.unsaved);
+            Assert.IsType<MainMenu>(_f.TopPanel);
+
+            main.OnCommand(Point.Zero, WPP.CommandID.NewGame, null, null);
+            ask = Assert.IsType<AbandonGamePanel>(_f.TopPanel);
+            ask.OnCommand(Point.Zero, WPP.CommandID.CofirmYes, null, null);
+            Assert.False(_f.Game.ActiveGame.unsaved);
+            Assert.IsType<NewGameMenu>(_f.TopPanel);
+        }
+
+        [Fact]
+        public void OptionsSetScreenSizeIsAppliedAndPersisted()
+        {
+            var main = _f.ToMainMenu();
+            main.OnCommand(Point.Zero, WPP.CommandID.Options, null, null);
+            var options = Assert.IsType<OptionsMenu>(_f.TopPanel);
+            options.OnCommand(Point.Zero, WPP.CommandID.SetScreenSize, null, null);
+            var sizes = Assert.IsType<SetScreenSizeMenu>(_f.TopPanel);
+            try
+            {
+                sizes.OnCommand(Point.Zero, WPP.CommandID.Res1280x960, null, null);
+                Assert.Equal(new Rectangle(0, 0, 1280, 960), _f.Game.ScreenRect);
+                Assert.IsType<OptionsMenu>(_f.TopPanel);
+
+                _f.Game.SaveUserSettings();
+                var saved = Assert.IsType<NORRIREL.Elements.UserSettings>(new TagFactory().Parse("UserSettings.xml"));
+                Assert.Equal(WPP.DisplaySize.m1280x960, saved.PersistedDisplaySize);
+            }
+            finally
+            {
+                _f.Game.SetDisplaySize(WPP.DisplaySize.m1024x768);
+                _f.Game.SaveUserSettings();
+            }
+        }
+
+        [Fact]
+        public void OptionsSoundToggleCyclesFullOffQuiet()
+        {
+            var main = _f.ToMainMenu();
+            main.OnCommand(Point.Zero, WPP.CommandID.Options, null, null);
+            var options = Assert.IsType<OptionsMenu>(_f.TopPanel);
+            _f.Game.SoundLevel = 1.0f;
+            options.OnCommand(Point.Zero, WPP.CommandID.SoundToggle, null, null);
+            Assert.Equal(0.0f, _f.Game.SoundLevel);
+            options.OnCommand(Point.Zero, WPP.CommandID.SoundToggle, null, null);
+            Assert.InRange(_f.Game.SoundLevel, 0.01f, 0.99f);
+            options.OnCommand(Point.Zero, WPP.CommandID.Back, null, null);
+            Assert.IsType<MainMenu>(_f.TopPanel);
+        }
+
+        [Fact]
+        public void CreditsOpenFromMainMenuAndClose()
+        {
+            var main = _f.ToMainMenu();
+            main.OnCommand(Point.Zero, WPP.CommandID.ShowCredits, null, null);
+            var credits = Assert.IsType<CreditsScreen>(_f.TopPanel);
+            _f.Frames(2);
+            credits.OnCommand(Point.Zero, WPP.CommandID.Resume, null, null);
+            Assert.IsType<MainMenu>(_f.TopPanel);
         }
     }
 }

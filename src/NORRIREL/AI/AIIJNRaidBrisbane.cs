@@ -5,12 +5,12 @@ using NORRIREL.Elements;
 namespace NORRIREL.AI
 {
     /// <summary>
-    /// used by Japanese AI to raid Brisbane from its bases in the south west Pacific
-    /// (Rabaul, Port Moresby, Guadalcanal) so the Allies have to patrol there
+    /// used by Japanese AI to raid Brisbane from its bases in the south west Pacific (via Rabaul
+    /// to Port Moresby or Espiritu Santo) so the Allies have to patrol there; a raid on a base
+    /// that can be invaded turns into an invasion (StrategicAI sends transports)
     /// </summary>
     public class AIIJNRaidBrisbane : AIScript
     {
-        static readonly string[] approaches = { "Marianas Is", "Truk", "Rabaul", "Guadalcanal", "Port Moresby" };
 
         public AIIJNRaidBrisbane(GameNode gn)
             : base(gn, sides.Japan)
@@ -26,7 +26,7 @@ namespace NORRIREL.AI
             Location locBrisbane = _locList.GetLocationByName("Brisbane");
             b &= locBrisbane != null && locBrisbane.side == sides.Allies;
             bool bNear = false;
-            foreach (string name in new string[] { "Rabaul", "Guadalcanal", "Port Moresby" })
+            foreach (string name in new string[] { "Rabaul", "Guadalcanal", "Port Moresby", "Espiritu Santo" })
             {
                 Location loc = _locList.GetLocationByName(name);
                 bNear |= loc != null && loc.side == sides.Japan;
@@ -46,14 +46,21 @@ namespace NORRIREL.AI
                 if (TargetList == null)
                 {
                     _dDesiredForces = _gn.BellCurve3Dice() * _gn._stratAI.PotentialForcesForSide(sides.Japan);
-                    // the bases we hold on the approach, in order, then Brisbane
-                    TargetList = new List<Location>(6);
-                    foreach (string name in approaches)
+                    // our rear bases, then the base next to Brisbane to strike from
+                    TargetList = new List<Location>(4);
+                    Location locFrom = _locList.GetLocationByName("Home Islands");
+                    foreach (string name in new string[] { "Truk", "Rabaul" })
                     {
                         Location loc = _locList.GetLocationByName(name);
                         if (loc != null && loc.side == sides.Japan)
+                        {
                             TargetList.Add(loc);
+                            locFrom = loc;
+                        }
                     }
+                    Location locStep = (locFrom != null) ? AIIJNRaidUS.SteppingStone(locBrisbane, locFrom) : null;
+                    if (locStep != null && !TargetList.Contains(locStep))
+                        TargetList.Add(locStep);
                     TargetList.Add(locBrisbane);
                 }
                 _locForwardBase = TargetList.Find(loc => loc.side == sides.Japan) ?? _locList.GetLocationByName("Home Islands");

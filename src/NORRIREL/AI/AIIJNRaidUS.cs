@@ -5,8 +5,8 @@ using NORRIREL.Elements;
 namespace NORRIREL.AI
 {
     /// <summary>
-    /// used by Japanese AI to raid the US bases that cannot be invaded (the West Coast,
-    /// and Hawaii if the scenario makes it immune) so the US fleet has to stay home and patrol
+    /// used by Japanese AI to raid the West Coast (which cannot be invaded) from a base next
+    /// to it, so the US fleet has to stay home and patrol
     /// </summary>
     public class AIIJNRaidUS : AIScript
     {
@@ -35,28 +35,18 @@ namespace NORRIREL.AI
                 ClearLocScores();
                 Location locHome = _locList.GetLocationByName("Home Islands");
                 Location locWestCoast = _locList.GetLocationByName("West Coast");
-                Location locHawaii = _locList.GetLocationByName("Hawaiian Is");
                 if (locHome == null || locWestCoast == null)
                     return;
                 _locForwardBase = locHome;
                 if (TargetList == null)
                 {
                     _dDesiredForces = _gn.BellCurve3Dice() * _gn._stratAI.PotentialForcesForSide(sides.Japan);
-                    TargetList = new List<Location>(4);
+                    // the West Coast can only be reached through a base next to it
+                    TargetList = new List<Location>(3);
                     TargetList.Add(locHome);
-                    // go out through one island we hold on the way east
-                    List<Location> via = new List<Location>();
-                    foreach (string name in new string[] { "Aleutian Is", "Midway", "Wake", "Kwajalein" })
-                    {
-                        Location loc = _locList.GetLocationByName(name);
-                        if (loc != null && loc.side == sides.Japan)
-                            via.Add(loc);
-                    }
-                    if (via.Count > 0)
-                        TargetList.Add(via[_gn.rand.Next(via.Count)]);
-                    if (locHawaii != null && locHawaii.side == sides.Allies && !locHawaii.InvasionAllowed
-                        && _gn.rand.NextDouble() < 0.5)
-                        TargetList.Add(locHawaii);
+                    Location locStep = SteppingStone(locWestCoast, locHome);
+                    if (locStep != null && locStep != locHome)
+                        TargetList.Add(locStep);
                     TargetList.Add(locWestCoast);
                 }
                 FindFirstTarget();
@@ -69,6 +59,27 @@ namespace NORRIREL.AI
                     _locForwardBase = locHome;
                 ScoreTargetList();
             }
+        }
+
+        /// <summary>
+        /// the base next to the target to strike from: one we hold if there is one,
+        /// else the one nearest to where we come from
+        /// </summary>
+        internal static Location SteppingStone(Location locTarget, Location locFrom)
+        {
+            Location best = null;
+            foreach (Location.SeaRouteConnection sc in locTarget.ConnectedBases)
+            {
+                Location loc = sc._locTo;
+                bool bOurs = loc.side == sides.Japan;
+                if (best == null || (bOurs && best.side != sides.Japan)
+                    || (bOurs == (best.side == sides.Japan)
+                        && loc.EstimatedDistanceTo(locFrom, null) < best.EstimatedDistanceTo(locFrom, null)))
+                {
+                    best = loc;
+                }
+            }
+            return best;
         }
 
         public override void Deactivate()

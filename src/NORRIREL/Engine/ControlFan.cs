@@ -161,6 +161,14 @@ namespace NORRIREL.Engine
             MakeIndices();
         }
 
+        // the fan is made around Location.MapPoint, which is already scaled to the screen
+        public new void MapPointsToVertexPos(StencilOverlay so)
+        {
+            _vertices = new VertexPositionNormalTexture[_points.Count];
+            for (int i = 0; i < _points.Count; i++)
+                _vertices[i] = so.VertexPositionFromMapPoint(_points[i], true);
+        }
+
         public void WriteFanToStencilBuffer(GraphicsDevice device)
         {
             WriteToBuffer(device);

@@ -129,12 +129,12 @@ namespace NORRIREL.Engine
             _anchorTexture = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\anchor");
             _alliedFlag = theApp.GetControlFlagTextureByNationality(nationality.MIXED);
             _ijnFlag = theApp.GetControlFlagTextureByNationality(nationality.IJN);
-            _alliedCTF = theApp.GameContent.Load<Texture2D>("Content\\graphics\\USNCV");
-            _alliedSTF = theApp.GameContent.Load<Texture2D>("Content\\graphics\\USNBB");
-            _ijnCTF = theApp.GameContent.Load<Texture2D>("Content\\graphics\\IJNCV");
-            _ijnSTF = theApp.GameContent.Load<Texture2D>("Content\\graphics\\IJNBB");
-            _alliedTT = theApp.GameContent.Load<Texture2D>("Content\\graphics\\USNTT");
-            _ijnTT = theApp.GameContent.Load<Texture2D>("Content\\graphics\\IJNTT");
+            _alliedCTF = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\USNCV");
+            _alliedSTF = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\USNBB");
+            _ijnCTF = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\IJNCV");
+            _ijnSTF = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\IJNBB");
+            _alliedTT = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\USNTT");
+            _ijnTT = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\IJNTT");
             _alliedTargetBack = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\AlliedTargetBack");
             _japaneseTargetBack = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\JapaneseTargetBack");
             _overlayTexture = theApp.GameContent.Load<Texture2D>("Content\\Graphics\\ControlOverlay");
@@ -639,6 +639,14 @@ namespace NORRIREL.Engine
             }
         }
 
+        protected void SetEnabled(DispButton button, bool bEnabled)
+        {
+            if (button.Enabled != bEnabled)
+            {
+                button.Enabled = bEnabled;
+            }
+        }
+
         protected void UpdateStatusBar()
         {
             if (_barBack == null || _gameNode == null)
@@ -651,12 +659,12 @@ namespace NORRIREL.Engine
             SetTextIfChanged(_b29Text, _gameNode.StrategicBombingScore.ToString() + " / " + _gameNode._BombingScoreNeeded.ToString());
             bool bOrders = theApp.IsOrdersMode && _gameNode.Winner == sides.None;
             bool bReports = bOrders || _gameNode.Winner != sides.None;
-            _executeButton.Enabled = bOrders && _executePanel == null;
-            _reportsButton.Enabled = bReports;
-            _routesButton.Enabled = bReports;
-            _oilIcon.Enabled = bReports;
-            _seaLanesIcon.Enabled = bReports;
-            _b29Icon.Enabled = bReports;
+            SetEnabled(_executeButton, bOrders && _executePanel == null);
+            SetEnabled(_reportsButton, bReports);
+            SetEnabled(_routesButton, bReports);
+            SetEnabled(_oilIcon, bReports);
+            SetEnabled(_seaLanesIcon, bReports);
+            SetEnabled(_b29Icon, bReports);
             if (!bReports)
             {
                 _reportsBack.IsVisible = false;
@@ -714,7 +722,7 @@ namespace NORRIREL.Engine
                 {
                     foreach (Location loc in locs)
                     {
-                        loc.OnChangedSide();
+                        loc.BaseFlag = loc.BaseFlag;        // the setter redoes the flag for the current side
                         loc.SetMapBaseSizeBar();
                         loc.UpdateTargetDisplays();
                     }

@@ -293,7 +293,7 @@ namespace NORRIREL.Engine
                 _turnMessage.OwningScreen = null;
             }
             int width = Math.Min(600, theApp.ScreenRect.Width - 20);
-            _turnMessage = new AutoFadeMessage(theApp, _turnMessageTitle, (theApp.ScreenRect.Width - width) / 2, BarHeight + 40,
+            _turnMessage = new AutoFadeMessage(theApp, _turnMessageTitle, (theApp.ScreenRect.Width - width) / 2, 5 * BarHeight + 16,
                 width, 80, TimeSpan.FromSeconds(4), TimeSpan.FromSeconds(1));
             foreach (string msg in _turnMessages)
             {

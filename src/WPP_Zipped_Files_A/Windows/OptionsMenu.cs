@@ -129,6 +129,11 @@ namespace NORRIREL.Engine
 				SetScreenResolutionButton.Text = "Set Size (" + stres + ")";
 			}
 		}
+		public override void Resize()
+		{
+			base.Resize();
+			SetResolutionButtonText();
+		}
 		protected void HandleSoundToggle()
 		{
 			OnMenuClick();
