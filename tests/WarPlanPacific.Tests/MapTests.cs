@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using NORRIREL;
 using NORRIREL.Elements;
 using NORRIREL.Engine;
+using NORRIREL.Engine.Resolution;
 using Xunit;
 
 namespace WarPlanPacific.Tests
@@ -81,6 +82,19 @@ namespace WarPlanPacific.Tests
             map.OnCommand(Point.Zero, WPP.CommandID.BattleList, null, null);
             Assert.IsType<BattleListPanel>(_f.TopPanel);
             map.ClosePanelStack();
+        }
+    
+        [Fact]
+        public void BombingTargetReachedAtTurnEndShowsTheVictoryPanel()
+        {
+            StartAs(sides.Allies);
+            GameNode game = _f.Game.ActiveGame;
+            game.StrategicBombingScore = game._BombingScoreNeeded;
+            new WrapTurn(game).Update(new GameTime());
+            Assert.Equal(sides.Allies, game.Winner);
+            _f.Frames(2);
+            var victory = Assert.IsType<VictoryPanel>(_f.TopPanel);
+            Assert.Equal("Strategic Bombing forced Japan to surrender", victory.SummaryMsg);
         }
     }
 }

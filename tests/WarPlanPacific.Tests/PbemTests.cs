@@ -63,9 +63,10 @@ namespace WarPlanPacific.Tests
             _f.Game.SaveCurrentGame(path);
             _f.ToMainMenu();
 
+            Priv.Set(_f.Game, "_bAutosaving", false);   // as at start: no autosave waiting for the storage device
             _f.Game.autoLoadGamePath = path;
             _f.Game.autoloadingGame = true;
-            _f.Game.GetStorageForGame();
+            _f.Game.RequestStorage(null);       // the storage request the splash screen makes at start
             _f.Frames(2);
             Assert.False(_f.Game.autoloadingGame);
             Assert.NotNull(_f.Game.ActiveGame);

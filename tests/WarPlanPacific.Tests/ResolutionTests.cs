@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Microsoft.Xna.Framework;
 using NORRIREL;
 using NORRIREL.AI;
@@ -13,8 +15,9 @@ using Xunit.Abstractions;
 
 namespace WarPlanPacific.Tests
 {
-    /// <summary>Turn resolution (issue 7): a turn run through the real queue, and the rules
-    /// PrepDay, WrapDay and ResolveInvasion rest on.</summary>
+    /// <summary>Turn resolution (issue 7): a turn fought through the real queue, and the rules
+    /// PrepDay, WrapDay and ResolveInvasion rest on. Turn 1 of the standard scenario played as Japan:
+    /// the Allied forces are frozen by the surprise, so only the locations ordered here see action.</summary>
     [Collection("Game")]
     public class ResolutionTests
     {
@@ -22,120 +25,158 @@ namespace WarPlanPacific.Tests
         readonly ITestOutputHelper _o;
         public ResolutionTests(GameFixture f, ITestOutputHelper o) { _f = f; _o = o; }
 
-        GameNode NewGame(sides playAs)
+        /// <summary>A step as it became the current step; decisions are logged as "decide ...".</summary>
+        record Ran(string Step, string Loc, uint Day, string Board = null);
+
+        GameNode NewGame(int seed)
         {
-            _f.Game.StartNewLocalGame(playAs, null);
+            _f.Game.StartNewLocalGame(sides.Japan, null);
             _f.Frames(1);
-            return _f.Game.ActiveGame;
+            GameNode gn = _f.Game.ActiveGame;
+            gn.rand = new Random(seed);
+            return gn;
         }
 
         static Location Loc(GameNode gn, string name) => gn.GetLocationList().GetLocationByName(name);
-        static TaskForce TF(GameNode gn, sides side, string name) => gn.GetOOB(side).taskForces.First(t => t.name == name);
 
-        static void Order(TaskForce tf, Location dest, ShipGroup.MissionType mission)
+        static TaskForce Order(GameNode gn, string tfName, Location dest, ShipGroup.MissionType mission)
         {
+            TaskForce tf = gn.GetOOB(sides.Japan).taskForces.First(t => t.name == tfName);
             tf.destination = dest;
             tf.Mission = mission;
             Assert.Equal(mission, tf.Mission);
+            return tf;
         }
 
-        static bool Shown(BattleBoard b, string button) => Priv.Get<DispNode>(b, button)?.IsVisible == true;
+        /// <summary>"Error" entries in the game's error log (WPPErrorLog.xml) so far.</summary>
+        int ErrorsLogged()
+        {
+            Priv.Get<System.Xml.XmlWriter>(_f.Game, "logWriter")?.Flush();
+            string path = Path.Combine(AppContext.BaseDirectory, "WPPErrorLog.xml");
+            if (!File.Exists(path)) return 0;
+            using var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return Regex.Matches(r.ReadToEnd(), "<Error\\b").Count;
+        }
 
-        /// <summary>One step as run: "Type@Location#day".</summary>
-        record Ran(string Step, string Loc, uint Day, string Board);
-
-        /// <summary>Runs the game loop (drawing one frame in 10) until the next turn begins. The player's
-        /// battle boards are answered as the AI answers them (PBEM_Tactical.MakeActionDecision) unless
+        /// <summary>ResolveTurn, then the game loop (one frame in 10 drawn) until the next turn begins.
+        /// The player's battle boards are answered as the AI answers them (PBEM_Tactical), unless
         /// decide says otherwise; animations are skipped as a click does.</summary>
-        List<Ran> RunTurn(GameNode gn, Func<Location, Location.ActionDecision?> decide = null)
+        List<Ran> ResolveTurn(GameNode gn, Func<Location, Location.ActionDecision?> decide = null)
         {
             uint turn = gn.turn;
+            int errors = ErrorsLogged();
             var ran = new List<Ran>();
-            ResolutionStep lastStep = null;
+            ResolutionStep last = null;
+            gn.ResolveTurn();
             for (int i = 0; i < 20000 && gn.turn == turn; i++)
             {
                 if (i % 10 != 0) _f.Game.SuppressDraw();
                 _f.Game.RunOneFrame();
                 ResolutionStep s = Priv.Get<ResolutionStep>(gn, "_curStep");
-                BattleBoard b = _f.CurState as BattleBoard;
-                if (s != null && s != lastStep)
-                {
-                    ran.Add(new Ran(s.GetType().Name, s._location?.name, s._dayOfAction, null));
-                    lastStep = s;
-                }
-                if (b == null || s == null || _f.TopPanel != null) continue;
+                if (s == null) continue;
+                if (s != last)
+                    ran.Add(new Ran(s.GetType().Name, s._location?.name, s._dayOfAction));
+                last = s;
+                if (!(_f.CurState is BattleBoard b) || _f.TopPanel != null) continue;
                 if (ran[^1].Board == null) ran[^1] = ran[^1] with { Board = b.GetType().Name };
                 if (b.CurrentStep != null)
-                {
                     b.OnCommand(Point.Zero, WPP.CommandID.SkipAnimation, null, null);
-                }
-                else if (b.InvokingStep == s && Shown(b, "_withdrawButton"))
+                else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "_withdrawButton").IsVisible)
                 {
                     Location.ActionDecision ad = decide?.Invoke(s._location)
                         ?? new PBEM_Tactical(_f.Game) { loc = s._location }.MakeActionDecision(_f.Game.PlayAs);
-                    ran.Add(new Ran("decide " + ad, s._location.name, s._dayOfAction, null));
+                    ran.Add(new Ran("decide " + ad, s._location.name, s._dayOfAction));
                     b.OnCommand(Point.Zero, ad == Location.ActionDecision.withdraw ? WPP.CommandID.Withdraw
                         : ad == Location.ActionDecision.hold ? WPP.CommandID.HoldRange : WPP.CommandID.CloseRange, null, null);
                 }
-                else if (b.InvokingStep == s && Shown(b, "GoButton"))
-                {
+                else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "GoButton").IsVisible)
                     b.OnCommand(Point.Zero, WPP.CommandID.Launch, null, null);
-                }
             }
-            foreach (Ran r in ran) _o.WriteLine(r.ToString());
+            _o.WriteLine(string.Join(", ", ran.Select(r => $"{r.Step}@{r.Loc}#{r.Day}")));
             Assert.Equal(turn + 1, gn.turn);
+            Assert.IsType<MapBoard>(_f.CurState);
+            Assert.Equal(errors, ErrorsLogged());
             return ran;
         }
 
         [Fact]
         public void TurnWithForcesInContactIsFoughtOnTheBattleBoardsThenTheNextTurnBegins()
         {
-            GameNode gn = NewGame(sides.Japan);
+            GameNode gn = NewGame(1);
             Location pearl = Loc(gn, "Hawaiian Is");
-            TaskForce kb = TF(gn, sides.Japan, "Kido Butai"), tf8 = TF(gn, sides.Allies, "TF-8");
-            Order(kb, pearl, ShipGroup.MissionType.Raid);
-            var aircraftBefore = kb.Concat(tf8).ToDictionary(s => s, s => s.NumAircraft);
-            uint airplanesBefore = pearl.Airplanes;
+            TaskForce kb = Order(gn, "Kido Butai", pearl, ShipGroup.MissionType.Raid);
+            var aircraft = kb.Concat(gn.GetOOB(sides.Allies).taskForces.First(t => t.name == "TF-8")).ToDictionary(s => s, s => s.NumAircraft);
+            uint airplanes = pearl.Airplanes;
 
-            gn.ResolveTurn();
-            List<Ran> ran = RunTurn(gn);
+            List<Ran> ran = ResolveTurn(gn);
 
-            Assert.IsType<MapBoard>(_f.CurState);
-            Assert.Contains(ran, r => r.Loc == pearl.name && r.Board == "AirStrikePanel");
+            Assert.Contains(ran, r => r.Loc == pearl.name && r.Step == "ResolveASPBattle" && r.Board == "AirStrikePanel");
             BattleReport report = gn.children.OfType<BattleReport>().Single(r => r._loc == pearl && r._turn == 1);
-            var parts = report.children.OfType<BattleParticipant>().ToList();
-            Assert.NotEmpty(parts);
-            bool shipLosses = parts.Any(p => p._sunkInBattle || p._endingDamagePct > p._startingDamagePct);
-            bool airLosses = parts.Any(p => aircraftBefore.TryGetValue(p._ship, out uint ac) && p._endingAC < ac) || pearl.Airplanes < airplanesBefore;
-            _o.WriteLine($"ship losses {shipLosses}, air losses {airLosses}");
-            Assert.True(shipLosses || airLosses);
+            var ships = report.children.OfType<BattleParticipant>().ToList();
+            Assert.Contains(ships, p => p._ship == kb.First());
+            Assert.True(pearl.Airplanes < airplanes
+                || ships.Any(p => p._sunkInBattle || p._endingDamagePct > p._startingDamagePct
+                    || (aircraft.TryGetValue(p._ship, out uint ac) && p._endingAC < ac)));
+        }
+
+        [Fact]
+        public void PrepDayQueuesABattleOnlyOnADayTheEnemyIsPresent()
+        {
+            GameNode gn = NewGame(2);
+            Location pearl = Loc(gn, "Hawaiian Is");       // TF-8 (with a carrier) and 90 aircraft
+            Order(gn, "Kido Butai", pearl, ShipGroup.MissionType.Raid);
+            Priv.Call(gn, "InitLocsForResolutionMode");     // as QueueResolutions: arrivals by day
+            uint first = pearl.FirstDayOfAction;
+            Assert.InRange(first, 2u, 28u);
+
+            string[] Queued(uint day)
+            {
+                gn.ResolutionStepQ.Clear();
+                new PrepDay(gn, pearl, day).Update(new GameTime());
+                return gn.ResolutionStepQ._steps.Select(s => s.GetType().Name).ToArray();
+            }
+            Assert.Equal(new[] { "WrapDay" }, Queued(first - 1));
+            Assert.Equal(new[] { "ResolveASPBattle", "ResolveSurfaceAction", "ResolveInvasion", "WrapDay" }, Queued(first));
+            gn.ResolutionStepQ.Clear();
         }
 
         [Fact]
         public void WithdrawalEndsTheAction()
         {
-            GameNode gn = NewGame(sides.Japan);
-            Location pearl = Loc(gn, "Hawaiian Is");
-            Order(TF(gn, sides.Japan, "Kido Butai"), pearl, ShipGroup.MissionType.Raid);
-            gn.ResolveTurn();
-            List<Ran> ran = RunTurn(gn, loc => loc == pearl ? Location.ActionDecision.withdraw : null);
-            _o.WriteLine("withdrew " + pearl.AttackersWithdrew + " days " + pearl.DaysOfAction);
+            int Days(Func<Location, Location.ActionDecision?> decide, out Location pearl, out TaskForce kb)
+            {
+                GameNode gn = NewGame(3);
+                pearl = Loc(gn, "Hawaiian Is");
+                kb = Order(gn, "Kido Butai", pearl, ShipGroup.MissionType.Raid);
+                string name = pearl.name;
+                return ResolveTurn(gn, decide).Count(r => r.Loc == name && r.Step == "PrepDay");
+            }
+            // the same raid (same seed), closing every day, then withdrawing every day
+            int held = Days(l => Location.ActionDecision.close, out Location p1, out _);
+            int withdrawn = Days(l => Location.ActionDecision.withdraw, out Location p2, out TaskForce kb);
+            Assert.False(p1.AttackersWithdrew);
+            Assert.True(p2.AttackersWithdrew);
+            Assert.DoesNotContain(kb, Priv.Get<List<TaskForce>>(p2, "TaskForcesPresent"));
+            Assert.True(withdrawn < held, $"{withdrawn} days withdrawing, {held} closing");
         }
 
         [Fact]
         public void InvasionWithTroopsAndEscortTakesTheBase()
         {
-            GameNode gn = NewGame(sides.Japan);
-            Location wake = Loc(gn, "Wake");
-            TaskForce fleet = TF(gn, sides.Japan, "4th Fleet");
+            GameNode gn = NewGame(4);
+            Location tarawa = Loc(gn, "Tarawa");
             Ship snlf = gn.GetOOB(sides.Japan).children.OfType<Ship>().First(s => s.Type == Ship.type.LST && s.locName == "Kwajalein");
-            _o.WriteLine(snlf.name + " " + snlf.currentGroup?.name + " troops " + snlf.TroopStrength);
-            snlf.currentGroup?.Remove(snlf);
+            TaskForce fleet = gn.GetOOB(sides.Japan).taskForces.First(t => t.name == "4th Fleet");
+            snlf.currentGroup.Remove(snlf);
             fleet.Add(snlf);
-            Order(fleet, wake, ShipGroup.MissionType.Invade);
-            gn.ResolveTurn();
-            List<Ran> ran = RunTurn(gn);
-            _o.WriteLine("wake side " + wake.side);
+            Order(gn, "4th Fleet", tarawa, ShipGroup.MissionType.Invade);
+
+            // the invader closes (the AI's choice for so small an escort may be to withdraw)
+            List<Ran> ran = ResolveTurn(gn, l => Location.ActionDecision.close);
+
+            Assert.Contains(ran, r => r.Loc == tarawa.name && r.Step == "ResolveInvasion" && r.Board != null);
+            Assert.Equal(sides.Japan, tarawa.side);
+            Assert.True(gn.children.OfType<BattleReport>().Single(r => r._loc == tarawa)._InvasionSuccessful);
         }
     }
 }
