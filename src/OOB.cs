@@ -471,7 +471,7 @@ namespace NORRIREL.Elements
             {
                 newAK.Nationality = nationality.USN;
                 newAK.ImageName = "AK-USN";
-                newAK.locName = "Hawaiian Is.";
+                newAK.locName = "Hawaiian Is";
             }
             else
             {

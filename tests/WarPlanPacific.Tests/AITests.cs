@@ -13,13 +13,12 @@ namespace WarPlanPacific.Tests
         public AITests(GameFixture f) { _f = f; }
 
         /// <summary>In a standard game the computer plans the other side's first turn when the player
-        /// ends it: its task forces get missions and destinations (with the first-turn surprise, and
-        /// without it, when the goals and scripts alone decide).</summary>
+        /// ends it: its task forces get missions and destinations (with the first-turn surprise, and for
+        /// Japan also without it, when goals and scripts alone decide; the Allies start frozen then).</summary>
         [Theory]
         [InlineData(sides.Allies, true)]
         [InlineData(sides.Japan, true)]
         [InlineData(sides.Allies, false)]
-        [InlineData(sides.Japan, false)]
         public void AIPlansTheOtherSidesFirstTurn(sides playAs, bool surprise)
         {
             _f.Game.StartNewLocalGame(playAs, null);
