@@ -1,7 +1,12 @@
 using System;
 using System.IO;
 using NORRIREL;
+using Microsoft.Xna.Framework;
+using NORRIREL.AI;
+using NORRIREL.Disp;
+using NORRIREL.Elements;
 using NORRIREL.Engine;
+using NORRIREL.Engine.Resolution;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,6 +49,28 @@ namespace WarPlanPacific.Tests
             Game.GotoSplashScreen();
             Frames(2);
             return Assert.IsType<MainMenu>(TopPanel);
+        }
+
+        /// <summary>Answers the battle board of the current step as the player would: skips a running animation
+        /// as a click does, makes the range decision the AI would make (PBEM_Tactical) unless decide says
+        /// otherwise, presses Go. Returns the decision made, if any.</summary>
+        public Location.ActionDecision? AnswerBattleBoard(ResolutionStep s, Func<Location, Location.ActionDecision?> decide = null)
+        {
+            if (!(CurState is BattleBoard b) || TopPanel != null || s == null)
+                return null;
+            if (b.CurrentStep != null)
+                b.OnCommand(Point.Zero, WPP.CommandID.SkipAnimation, null, null);
+            else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "_withdrawButton").IsVisible)
+            {
+                Location.ActionDecision ad = decide?.Invoke(s._location)
+                    ?? new PBEM_Tactical(Game) { loc = s._location }.MakeActionDecision(Game.PlayAs);
+                b.OnCommand(Point.Zero, ad == Location.ActionDecision.withdraw ? WPP.CommandID.Withdraw
+                    : ad == Location.ActionDecision.hold ? WPP.CommandID.HoldRange : WPP.CommandID.CloseRange, null, null);
+                return ad;
+            }
+            else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "GoButton").IsVisible)
+                b.OnCommand(Point.Zero, WPP.CommandID.Launch, null, null);
+            return null;
         }
 
         /// <summary>Runs the game loop for n frames.</summary>

@@ -3,8 +3,10 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Storage;
 using NORRIREL;
+using NORRIREL.Disp;
 using NORRIREL.Elements;
 using NORRIREL.Engine;
+using NORRIREL.Engine.Resolution;
 using Xunit;
 
 namespace WarPlanPacific.Tests
@@ -17,25 +19,21 @@ namespace WarPlanPacific.Tests
 
         static string PbemFolder => Path.Combine(new StorageContainer("WarPlanPacific").Path, "PBEM");
 
-        [Fact]
-        public void PbemTurnIsSavedEncryptedListedAndLoadsForTheOtherSide()
+        /// <summary>Saves the PBEM game through the save panel now open, under the new name it proposes; returns the file.</summary>
+        string SaveThroughPanel()
         {
-            _f.Game.StartNewPBEMGame(sides.Allies, null);
-            _f.Frames(1);
-            _f.Game.ActiveGame.ResolveTurn();
-            _f.Frames(3);
             var save = Assert.IsType<SaveGamePanel>(_f.TopPanel);
             string[] before = Directory.Exists(PbemFolder) ? Directory.GetFiles(PbemFolder) : new string[0];
-            save.OnCommand(Point.Zero, WPP.CommandID.SaveGame, null, null);
+            var listed = Priv.Get<FileListPanel>(save, "_fileListPanel")._savedGames;
+            save.OnCommand(Point.Zero, WPP.CommandID.SelectFile, listed.First(f => !File.Exists(f._fullFilePath)), null);
             Assert.Null(_f.Game.ActiveGame);
             Assert.IsType<PBEMSaveMsg>(_f.TopPanel);
+            return Assert.Single(Directory.GetFiles(PbemFolder).Except(before));
+        }
 
-            string saved = Assert.Single(Directory.GetFiles(PbemFolder).Except(before));
-            string text = File.ReadAllText(saved);
-            Assert.Contains("CipherValue", text);
-            Assert.DoesNotContain("<location", text, System.StringComparison.OrdinalIgnoreCase);
-            Assert.DoesNotContain("Hawaiian Is", text);
-
+        /// <summary>Main menu, New Game, PBEM, Load PBEM Game: the file is listed, and a click loads it.</summary>
+        GameNode LoadThroughPbemMenu(string file)
+        {
             var main = _f.ToMainMenu();
             main.OnCommand(Point.Zero, WPP.CommandID.NewGame, null, null);
             _f.TopPanel.OnCommand(Point.Zero, WPP.CommandID.PBEMPlay, null, null);
@@ -43,16 +41,58 @@ namespace WarPlanPacific.Tests
             _f.Frames(3);
             var load = Assert.IsType<LoadGamePanel>(_f.TopPanel);
             var listed = Priv.Get<FileListPanel>(load, "_fileListPanel")._savedGames;
-            SavedGameFile file = Assert.Single(listed, s => s._fullFilePath == saved);
-            Assert.True(file._isEncrypted);
-
-            load.OnCommand(Point.Zero, WPP.CommandID.SelectFile, file, null);
+            SavedGameFile entry = Assert.Single(listed, s => s._fullFilePath == file);
+            Assert.True(entry._isEncrypted);
+            load.OnCommand(Point.Zero, WPP.CommandID.SelectFile, entry, null);
             _f.Frames(2);
-            GameNode game = _f.Game.ActiveGame;
-            Assert.NotNull(game);
+            Assert.NotNull(_f.Game.ActiveGame);
+            return _f.Game.ActiveGame;
+        }
+
+        [Fact]
+        public void PbemTurnIsSavedEncryptedLoadedByTheOtherSideAndReplayed()
+        {
+            _f.Game.StartNewPBEMGame(sides.Allies, null);
+            _f.Frames(1);
+            _f.Game.ActiveGame.ResolveTurn();
+            _f.Frames(3);
+            string alliedOrders = SaveThroughPanel();
+            string text = File.ReadAllText(alliedOrders);
+            Assert.Contains("CipherValue", text);
+            Assert.DoesNotContain("<location", text, System.StringComparison.OrdinalIgnoreCase);
+            Assert.DoesNotContain("Hawaiian Is", text);
+
+            GameNode game = LoadThroughPbemMenu(alliedOrders);
             Assert.True(game.PBEM_Game);
             Assert.Equal(sides.Japan, game.PlayingSide);
             Assert.Equal(1, (int)game.PBEM_AlliedOrdersTurn);
+
+            // Japan's orders: Kido Butai raids Hawaii; the turn is fought on this side, then saved for the Allies
+            Location hawaii = game.GetLocationList().GetLocationByName("Hawaiian Is");
+            TaskForce kb = game.GetOOB(sides.Japan).taskForces.First(t => t.name == "Kido Butai");
+            kb.destination = hawaii;
+            kb.Mission = ShipGroup.MissionType.Raid;
+            game.ResolveTurn();
+            for (int i = 0; i < 20000 && !(_f.TopPanel is SaveGamePanel); i++)
+            {
+                if (game.turn == 2 && Priv.Get<object>(_f.Game, "_curMode").ToString() == "Orders")
+                    game.ResolveTurn();         // turn 1 fought and replayed here: Japan's orders for turn 2 go out
+                if (i % 10 != 0) _f.Game.SuppressDraw();
+                _f.Game.RunOneFrame();
+                if (_f.TopPanel is PBEM_Message msg)
+                    msg.OnCommand(Point.Zero, WPP.CommandID.CofirmYes, null, null);
+                if (game.CurReplay != null && _f.CurState is BattleBoard board && _f.TopPanel == null)
+                    board.OnCommand(Point.Zero, Priv.Get<DispNode>(board, "GoButton").IsVisible
+                        ? WPP.CommandID.Launch : WPP.CommandID.SkipAnimation, null, null);      // Japan's own replay
+                else
+                    _f.AnswerBattleBoard(Priv.Get<ResolutionStep>(game, "_curStep"));
+            }
+            string japaneseTurn = SaveThroughPanel();
+
+            game = LoadThroughPbemMenu(japaneseTurn);
+            Assert.Equal(sides.Allies, game.PlayingSide);
+            Assert.True(game.HasPBEMReplayList);
+            Assert.Equal("Replay", Priv.Get<object>(_f.Game, "_curMode").ToString());
         }
 
         [Fact]

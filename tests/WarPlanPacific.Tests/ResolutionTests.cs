@@ -79,18 +79,9 @@ namespace WarPlanPacific.Tests
                 last = s;
                 if (!(_f.CurState is BattleBoard b) || _f.TopPanel != null) continue;
                 if (ran[^1].Board == null) ran[^1] = ran[^1] with { Board = b.GetType().Name };
-                if (b.CurrentStep != null)
-                    b.OnCommand(Point.Zero, WPP.CommandID.SkipAnimation, null, null);
-                else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "_withdrawButton").IsVisible)
-                {
-                    Location.ActionDecision ad = decide?.Invoke(s._location)
-                        ?? new PBEM_Tactical(_f.Game) { loc = s._location }.MakeActionDecision(_f.Game.PlayAs);
+                Location.ActionDecision? ad = _f.AnswerBattleBoard(s, decide);
+                if (ad != null)
                     ran.Add(new Ran("decide " + ad, s._location.name, s._dayOfAction));
-                    b.OnCommand(Point.Zero, ad == Location.ActionDecision.withdraw ? WPP.CommandID.Withdraw
-                        : ad == Location.ActionDecision.hold ? WPP.CommandID.HoldRange : WPP.CommandID.CloseRange, null, null);
-                }
-                else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "GoButton").IsVisible)
-                    b.OnCommand(Point.Zero, WPP.CommandID.Launch, null, null);
             }
             _o.WriteLine(string.Join(", ", ran.Select(r => $"{r.Step}@{r.Loc}#{r.Day}")));
             Assert.Equal(turn + 1, gn.turn);
