@@ -93,6 +93,10 @@ namespace WarPlanPacific.Tests
             Assert.Equal(sides.Allies, game.PlayingSide);
             Assert.True(game.HasPBEMReplayList);
             Assert.Equal("Replay", Priv.Get<object>(_f.Game, "_curMode").ToString());
+            _f.Frames(1);
+            var showResults = Assert.IsType<PBEM_Message>(_f.TopPanel);
+            showResults.OnCommand(Point.Zero, WPP.CommandID.CofirmYes, null, null);
+            Assert.False(_f.Game.WaitingToStartPBEM);
         }
 
         [Fact]
