@@ -220,6 +220,9 @@ namespace NORRIREL.Engine
                     DispNode hitTestNode;
 
                     Point ptMouse = new Point( mouseState.X, mouseState.Y );
+                    // a node whose panel has closed is out of the display tree: it can hold the mouse no longer
+                    if (_mouseCaptureNode != null && !IsInDispTree(_mouseCaptureNode))
+                        _mouseCaptureNode = null;
                     DispNode capturedNode = _mouseCaptureNode;
                     if (_mouseCaptureNode != null)
                     {
@@ -395,6 +398,13 @@ namespace NORRIREL.Engine
             }
 
             return false;
+        }
+
+        private bool IsInDispTree(DispNode node)
+        {
+            while (node.Parent != null)
+                node = node.Parent;
+            return node == _rootDispNode;
         }
 
         public override bool ReleaseMouse( DispNode node )

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using NORRIREL;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using NORRIREL.AI;
 using NORRIREL.Disp;
 using NORRIREL.Elements;
@@ -71,6 +72,21 @@ namespace WarPlanPacific.Tests
             else if (b.InvokingStep == s && Priv.Get<DispNode>(b, "GoButton").IsVisible)
                 b.OnCommand(Point.Zero, WPP.CommandID.Launch, null, null);
             return null;
+        }
+
+        /// <summary>Clicks, with the mouse as the current State reads it, the button showing text.</summary>
+        public void ClickButton(string text)
+        {
+            DispNode Find(DispNode n)
+            {
+                if (n is DispButton && n.Text == text && n.IsVisible) return n;
+                foreach (DispNode c in n.children) { DispNode r = Find(c); if (r != null) return r; }
+                return null;
+            }
+            Point pt = Find(Priv.Get<DispNode>(CurState, "_rootDispNode")).ScreenRect.Center;
+            foreach (ButtonState b in new[] { ButtonState.Pressed, ButtonState.Released })
+                CurState.Update(new GameTime(), new KeyboardState(), new MouseState(pt.X, pt.Y, 0, b, ButtonState.Released,
+                    ButtonState.Released, ButtonState.Released, ButtonState.Released), new GamePadState());
         }
 
         /// <summary>Runs the game loop for n frames.</summary>

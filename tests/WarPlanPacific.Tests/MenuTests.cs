@@ -29,6 +29,18 @@ namespace WarPlanPacific.Tests
         }
 
         [Fact]
+        public void MouseClicksReachPanelsOpenedAfterTheOnesUnderTheMouseClosed()
+        {
+            _f.ToMainMenu();
+            _f.ClickButton("New Game");      // the new menu's button under the mouse takes it on hover
+            Assert.IsType<NewGameMenu>(_f.TopPanel);
+            _f.CurState.ClosePanelStack();
+            _f.Frames(1);
+            _f.ClickButton("Options");
+            Assert.IsType<OptionsMenu>(_f.TopPanel);
+        }
+
+        [Fact]
         public void NewGameWithAnUnsavedGameAsksToAbandon()
         {
             _f.Game.StartNewLocalGame(NORRIREL.Elements.sides.Allies, null);
