@@ -74,19 +74,44 @@ namespace WarPlanPacific.Tests
             return null;
         }
 
-        /// <summary>Clicks, with the mouse as the current State reads it, the button showing text.</summary>
-        public void ClickButton(string text)
+        /// <summary>The button of the current State showing text (on itself or on a node inside it).</summary>
+        public DispButton FindButton(string text)
         {
             DispNode Find(DispNode n)
             {
-                if (n is DispButton && n.Text == text && n.IsVisible) return n;
+                if (n.Text == text && n.IsVisible)
+                {
+                    while (n != null && !(n is DispButton)) n = n.Parent;
+                    if (n != null) return n;
+                }
                 foreach (DispNode c in n.children) { DispNode r = Find(c); if (r != null) return r; }
                 return null;
             }
-            Point pt = Find(Priv.Get<DispNode>(CurState, "_rootDispNode")).ScreenRect.Center;
-            foreach (ButtonState b in new[] { ButtonState.Pressed, ButtonState.Released })
-                CurState.Update(new GameTime(), new KeyboardState(), new MouseState(pt.X, pt.Y, 0, b, ButtonState.Released,
-                    ButtonState.Released, ButtonState.Released, ButtonState.Released), new GamePadState());
+            return (DispButton)Find(Priv.Get<DispNode>(CurState, "_rootDispNode"));
+        }
+
+        /// <summary>Feeds the current State the mouse at pt, as WPP.Update does each frame.</summary>
+        public void Mouse(Point pt, bool leftDown) =>
+            CurState.Update(new GameTime(), new KeyboardState(), new MouseState(pt.X, pt.Y, 0,
+                leftDown ? ButtonState.Pressed : ButtonState.Released, ButtonState.Released,
+                ButtonState.Released, ButtonState.Released, ButtonState.Released), new GamePadState());
+
+        /// <summary>Clicks the button showing text with the mouse.</summary>
+        public void ClickButton(string text)
+        {
+            Point pt = FindButton(text).ScreenRect.Center;
+            Mouse(pt, true);
+            Mouse(pt, false);
+        }
+
+        /// <summary>Drags the button showing text onto the one showing target, with the mouse.</summary>
+        public void DragButton(string text, string target)
+        {
+            Point from = FindButton(text).ScreenRect.Center, to = FindButton(target).ScreenRect.Center;
+            Mouse(from, false);
+            for (int i = 0; i <= 10; i++)
+                Mouse(new Point(from.X + (to.X - from.X) * i / 10, from.Y + (to.Y - from.Y) * i / 10), true);
+            Mouse(to, false);
         }
 
         /// <summary>Runs the game loop for n frames.</summary>

@@ -68,6 +68,21 @@ namespace WarPlanPacific.Tests
         }
 
         [Fact]
+        public void ShipDraggedOntoANewTaskForceJoinsIt()
+        {
+            MapBoard map = StartAs(sides.Japan);
+            Location home = _f.Game.ActiveGame.GetLocationList().GetLocationByName("Home Islands");
+            map.OnCommand(Point.Zero, WPP.CommandID.SelectBase, home, null);
+            _f.ClickButton("Create TF");
+            TaskForce fleet = _f.Game.ActiveGame.GetOOB(sides.Japan).taskForces.Last();
+            Assert.Empty(fleet);
+            _f.DragButton("BB Nagato", fleet.name);
+            Assert.EndsWith("Nagato", Assert.Single(fleet).name);
+            Assert.Same(fleet, Assert.Single(fleet).currentGroup);
+            map.ClosePanelStack();
+        }
+
+        [Fact]
         public void ReportsOpenFromTheMap()
         {
             MapBoard map = StartAs(sides.Allies);
