@@ -167,6 +167,10 @@ namespace NORRIREL
             {
                 _mapState.Resize();
             }
+            if (splash != null && splash != curState)
+            {
+                splash.Resize();
+            }
         }
 
         public bool IsAudioAvailable

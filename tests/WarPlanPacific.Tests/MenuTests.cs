@@ -66,7 +66,12 @@ namespace WarPlanPacific.Tests
         [Fact]
         public void OptionsSetScreenSizeIsAppliedAndPersisted()
         {
-            var main = _f.ToMainMenu();
+            _f.ToMainMenu().OnCommand(Point.Zero, WPP.CommandID.NewGame, null, null);   // the splash keeps its menu
+            _f.TopPanel.OnCommand(Point.Zero, WPP.CommandID.PlayAllies, null, null);
+            _f.Frames(2);
+            _f.CurState.ClosePanelStack();
+            _f.CurState.OnCommand(Point.Zero, WPP.CommandID.MainMenu, null, null);
+            var main = Assert.IsType<MainMenu>(_f.TopPanel);
             main.OnCommand(Point.Zero, WPP.CommandID.Options, null, null);
             var options = Assert.IsType<OptionsMenu>(_f.TopPanel);
             options.OnCommand(Point.Zero, WPP.CommandID.SetScreenSize, null, null);
@@ -80,6 +85,10 @@ namespace WarPlanPacific.Tests
                 _f.Game.SaveUserSettings();
                 var saved = Assert.IsType<NORRIREL.Elements.UserSettings>(new TagFactory().Parse("UserSettings.xml"));
                 Assert.Equal(WPP.DisplaySize.m1280x960, saved.PersistedDisplaySize);
+
+                var back = Priv.Get<NORRIREL.Disp.DispNode>(_f.ToMainMenu(), "_menuBack");
+                Assert.Equal(new Point(440, 211), back.DispRect.Location);     // centred for 1280 x 960
+                Assert.Equal(_f.Game.ScreenRect, Priv.Get<NORRIREL.Disp.DispNode>(_f.CurState, "_rootDispNode").DispRect);
             }
             finally
             {

@@ -54,6 +54,8 @@ namespace NORRIREL.Engine
 
                 if (_owningScreen != null)
                 {
+                    if (_initScreenRect != theApp.ScreenRect)
+                        Resize();   // shown again after the screen size changed
                     _ownerAllKeysActive = _owningScreen.AllKeysActive;
                     if (_rootDispNode != null)
                         _owningScreen.AddDispNode(_rootDispNode);
