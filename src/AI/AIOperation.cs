@@ -606,7 +606,6 @@ namespace NORRIREL.AI
                     locDst.IsCriticalForAI = true;
                 }
 
-                _TransportsAssigned += tf.NumLST; 
                 logAITaskForceAssigned(tf);
                 taskForceList.Add(tf);
             }
@@ -971,6 +970,8 @@ namespace NORRIREL.AI
 
             _TotalForcesAssigned = 0.0;
             _AirFactorsAssigned = 0.0;
+            _TransportsAssigned = 0;
+            taskForceList.Clear();
             bOperationFunded = false;
 
             if (locTarget != null && _stratAI != null)
