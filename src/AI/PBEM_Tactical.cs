@@ -374,8 +374,6 @@ namespace NORRIREL.AI
                 defReassign = true;
             }
 
-            Random rand = new System.Random();
-
             if(!defReassign && attackingCAP.Count > 0)
             {
                 int numdefCAP = attackingCAP.Count;
