@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using System.Xml;
+using System.Globalization;
 using NORRIREL.Elements;
 
 
@@ -65,7 +66,7 @@ namespace NORRIREL.Elements
             }
             else if (ciCompare.Compare(AttrName, "_CombatEfficiency") == 0)
             {
-                this._CombatEfficiency = Double.Parse(AttrValue);
+                this._CombatEfficiency = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             }
         }
 
@@ -78,7 +79,7 @@ namespace NORRIREL.Elements
             this.WriteAttributeNameValue(writer, "_numPlanes", this._numPlanes.ToString());
             this.WriteAttributeNameValue(writer, "_numAttacking", this._numAttacking.ToString());
             this.WriteAttributeNameValue(writer, "PendingLosses", this.PendingLosses.ToString());
-            this.WriteAttributeNameValue(writer, "_CombatEfficiency", this._CombatEfficiency.ToString());
+            this.WriteAttributeNameValue(writer, "_CombatEfficiency", this._CombatEfficiency.ToString(CultureInfo.InvariantCulture));
         }
         protected bool IsSquadIDInList(UInt32 idToCheck, List<AirSquadron> listToCheck)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Xml;
 using System.IO;
+using System.Globalization;
 using Microsoft.Xna.Framework;
 
 using NORRIREL.Engine;
@@ -192,7 +193,7 @@ namespace NORRIREL.Elements
             }
             else if (ciCompare.Compare(AttrName, "_CombatEfficiency") == 0)
             {
-                _CombatEfficiency = double.Parse(AttrValue);
+                _CombatEfficiency = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             }
             return;
         }
@@ -205,7 +206,7 @@ namespace NORRIREL.Elements
             WriteAttributeNameValue(writer, "_numPlanes", _numPlanes.ToString());
             WriteAttributeNameValue(writer, "_numAttacking", _numAttacking.ToString());
             WriteAttributeNameValue(writer, "PendingLosses", PendingLosses.ToString());
-            WriteAttributeNameValue(writer, "_CombatEfficiency", _CombatEfficiency.ToString());
+            WriteAttributeNameValue(writer, "_CombatEfficiency", _CombatEfficiency.ToString(CultureInfo.InvariantCulture));
 
             if (_airGrid != null)
             {

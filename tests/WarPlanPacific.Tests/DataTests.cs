@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using NORRIREL.Elements;
@@ -57,6 +58,21 @@ namespace WarPlanPacific.Tests
             Assert.Equal(ShipsInTaskForces(before, sides.Allies), ShipsInTaskForces(after, sides.Allies));
             Assert.Equal(ShipsInTaskForces(before, sides.Japan), ShipsInTaskForces(after, sides.Japan));
             Assert.IsType<NORRIREL.Engine.MapBoard>(_f.CurState);
+        }
+
+        [Fact]
+        public void GameSavedWithCommaDecimalsLoadsTheSameFractionsElsewhere()
+        {
+            _f.Game.StartNewLocalGame(sides.Allies, null);
+            _f.Game.ActiveGame.GetLocationList().GetLocationByName("Hawaiian Is").dAttackerBearing = 2.5;
+            string path = Path.Combine(_f.DataHome, "comma.wpp");
+            CultureInfo machine = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { _f.Game.SaveCurrentGame(path); }
+            finally { CultureInfo.CurrentCulture = machine; }
+
+            _f.Game.LoadLocalGame(path, false, "", 0);
+            Assert.Equal(2.5, _f.Game.ActiveGame.GetLocationList().GetLocationByName("Hawaiian Is").dAttackerBearing);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 
 namespace NORRIREL.Elements
 {
@@ -74,9 +75,9 @@ namespace NORRIREL.Elements
             if (ciCompare.Compare(AttrName, "_shipID") == 0)
                 _shipID = UInt32.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "_startingDamagePct") == 0)
-                _startingDamagePct = Double.Parse(AttrValue);
+                _startingDamagePct = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "_endingDamagePct") == 0)
-                _endingDamagePct = Double.Parse(AttrValue);
+                _endingDamagePct = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "_endingAC") == 0)
                 _endingAC = UInt32.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "_bInPort") == 0)
@@ -100,8 +101,8 @@ namespace NORRIREL.Elements
             if (_ship != null)
                 _shipID = _ship.ID;
             WriteAttributeNameValue(writer, "_shipID", _shipID.ToString());
-            WriteAttributeNameValue(writer, "_startingDamagePct", _startingDamagePct.ToString());
-            WriteAttributeNameValue(writer, "_endingDamagePct", _endingDamagePct.ToString());
+            WriteAttributeNameValue(writer, "_startingDamagePct", _startingDamagePct.ToString(CultureInfo.InvariantCulture));
+            WriteAttributeNameValue(writer, "_endingDamagePct", _endingDamagePct.ToString(CultureInfo.InvariantCulture));
             WriteAttributeNameValue(writer, "_endingAC", _endingAC.ToString());
             WriteAttributeNameValue(writer, "_bInPort", _bInPort.ToString());
             WriteAttributeNameValue(writer, "_sunkInBattle", _sunkInBattle.ToString());

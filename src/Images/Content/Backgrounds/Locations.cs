@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using System.Globalization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using NORRIREL.AI;
@@ -257,7 +258,7 @@ namespace NORRIREL.Elements
             else if (ciCompare.Compare(AttrName, "PatrolRequired") == 0)
                 PatrolRequired = uint.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "RequiredPatrolSize") == 0)
-                RequiredPatrolSize = double.Parse(AttrValue);
+                RequiredPatrolSize = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "TFcX") == 0)
                 _TFPoint.X = int.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "TFcY") == 0)
@@ -285,7 +286,7 @@ namespace NORRIREL.Elements
             else if (ciCompare.Compare(AttrName, "bRaidInProgress") == 0)
                 bRaidInProgress = bool.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "dAttackerBearing") == 0)
-                dAttackerBearing = float.Parse(AttrValue);
+                dAttackerBearing = float.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "bAttackersWithdrew") == 0)
                 _bAttackersWithdrew = bool.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "bDefendersWithdrew") == 0)
@@ -307,13 +308,13 @@ namespace NORRIREL.Elements
             else if (ciCompare.Compare(AttrName, "_currentDistanceOfDefenders") == 0)
                 _currentDistanceOfDefenders = uint.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "_AIFactorsAssignedLastTurn") == 0)
-                _AIWeightedPlayerFactorsAssigned = double.Parse(AttrValue);
+                _AIWeightedPlayerFactorsAssigned = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "_AIOptionValue1") == 0)
-                _AIOptionValue1 = double.Parse(AttrValue);
+                _AIOptionValue1 = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "_AIOptionValue2") == 0)
-                _AIOptionValue2 = double.Parse(AttrValue);
+                _AIOptionValue2 = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "_AIOptionValue3") == 0)
-                _AIOptionValue3 = double.Parse(AttrValue);
+                _AIOptionValue3 = double.Parse(AttrValue, CultureInfo.InvariantCulture);
             else if (ciCompare.Compare(AttrName, "aio") == 0)
                 _AITurnsOperation = int.Parse(AttrValue);
             else if (ciCompare.Compare(AttrName, "AlliedMissionAggressiveness") == 0)
@@ -366,7 +367,7 @@ namespace NORRIREL.Elements
             if (PatrolRequired > 0)
             {
                 WriteAttributeNameValue(writer, "PatrolRequired", PatrolRequired.ToString());
-                WriteAttributeNameValue(writer, "RequiredPatrolSize", RequiredPatrolSize.ToString());
+                WriteAttributeNameValue(writer, "RequiredPatrolSize", RequiredPatrolSize.ToString(CultureInfo.InvariantCulture));
             }
             if (ImmuneToInvasion > 0)
                 WriteAttributeNameValue(writer, "ImmuneToInvasion", ImmuneToInvasion.ToString());
@@ -383,13 +384,13 @@ namespace NORRIREL.Elements
             if (LBAConcentrate > 0)
                 WriteAttributeNameValue(writer, "LBAConcentrate", LBAConcentrate.ToString());
             if (_AIWeightedPlayerFactorsAssigned > 0)
-                WriteAttributeNameValue(writer, "_AIFactorsAssignedLastTurn", _AIWeightedPlayerFactorsAssigned.ToString());
+                WriteAttributeNameValue(writer, "_AIFactorsAssignedLastTurn", _AIWeightedPlayerFactorsAssigned.ToString(CultureInfo.InvariantCulture));
             if (_aiOptionValue1 >= 0)
-                WriteAttributeNameValue(writer, "_AIOptionValue1", _AIOptionValue1.ToString());
+                WriteAttributeNameValue(writer, "_AIOptionValue1", _AIOptionValue1.ToString(CultureInfo.InvariantCulture));
             if (_aiOptionValue2 >= 0)
-                WriteAttributeNameValue(writer, "_AIOptionValue2", _AIOptionValue2.ToString());
+                WriteAttributeNameValue(writer, "_AIOptionValue2", _AIOptionValue2.ToString(CultureInfo.InvariantCulture));
             if (_aiOptionValue3 >= 0)
-                WriteAttributeNameValue(writer, "_AIOptionValue3", _AIOptionValue3.ToString());
+                WriteAttributeNameValue(writer, "_AIOptionValue3", _AIOptionValue3.ToString(CultureInfo.InvariantCulture));
 
             WriteAttributeNameValue(writer, "FirstDayOfAction", FirstDayOfAction.ToString());
             WriteAttributeNameValue(writer, "CurrentDayOfAction", CurrentDayOfAction.ToString());
@@ -398,7 +399,7 @@ namespace NORRIREL.Elements
             WriteAttributeNameValue(writer, "dayArrivalsAdded", _dayArrivalsAdded.ToString());
             WriteAttributeNameValue(writer, "raidComplete", _raidComplete.ToString());
             WriteAttributeNameValue(writer, "bRaidInProgress", bRaidInProgress.ToString());
-            WriteAttributeNameValue(writer, "dAttackerBearing", dAttackerBearing.ToString());
+            WriteAttributeNameValue(writer, "dAttackerBearing", dAttackerBearing.ToString(CultureInfo.InvariantCulture));
             WriteAttributeNameValue(writer, "bAttackersWithdrew", _bAttackersWithdrew.ToString());
             WriteAttributeNameValue(writer, "bDefendersWithdrew", _bDefendersWithdrew.ToString());
             WriteAttributeNameValue(writer, "_attackerActionOptions", _attackerActionOptions.ToString());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using NORRIREL.Elements;
 using System.Xml;
 using System.IO;
+using System.Globalization;
 
 namespace NORRIREL.Engine.Resolution
 {
@@ -37,15 +38,15 @@ namespace NORRIREL.Engine.Resolution
 
             if (String.Compare(AttrName, "_invasionCheck", true) == 0)
             {
-                _invasionCheck = Double.Parse(AttrValue);
+                _invasionCheck = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             }
             else if (String.Compare(AttrName, "_portReductionFromInvasion", true) == 0)
             {
-                _portReductionFromInvasion = Double.Parse(AttrValue);
+                _portReductionFromInvasion = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             }
             else if (String.Compare(AttrName, "_raidDurationCheck", true) == 0)
             {
-                _raidDurationCheck = Double.Parse(AttrValue);
+                _raidDurationCheck = Double.Parse(AttrValue, CultureInfo.InvariantCulture);
             }
         }
 
@@ -53,9 +54,9 @@ namespace NORRIREL.Engine.Resolution
         {
             base.WriteAttributes(writer);
 
-            WriteAttributeNameValue(writer, "_invasionCheck", _invasionCheck.ToString());
-            WriteAttributeNameValue(writer, "_portReductionFromInvasion", _portReductionFromInvasion.ToString());
-            WriteAttributeNameValue(writer, "_raidDurationCheck", _raidDurationCheck.ToString());
+            WriteAttributeNameValue(writer, "_invasionCheck", _invasionCheck.ToString(CultureInfo.InvariantCulture));
+            WriteAttributeNameValue(writer, "_portReductionFromInvasion", _portReductionFromInvasion.ToString(CultureInfo.InvariantCulture));
+            WriteAttributeNameValue(writer, "_raidDurationCheck", _raidDurationCheck.ToString(CultureInfo.InvariantCulture));
         }
 
         protected override void WriteAttributes(BinaryWriter writer)
