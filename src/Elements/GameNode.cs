@@ -4040,7 +4040,7 @@ new NavalGun("3/45", "3\"", 1, 11000U, 20, 2,1, 0)
         }
         public bool IsBombingCriticalForAllies()
         {
-            uint turnsLeft = _JapaneseSurvivalVictoryTurn - turn;
+            uint turnsLeft = turn < _JapaneseSurvivalVictoryTurn ? _JapaneseSurvivalVictoryTurn - turn : 1U;
             if (turn < _B29AvailabilityTurn)
             {
                 return false;
@@ -4190,12 +4190,12 @@ new NavalGun("3/45", "3\"", 1, 11000U, 20, 2,1, 0)
             if (turn > 20)
             {
                 uint bases = CurrentBomberBases(true);
-                uint turnsLeft = _JapaneseSurvivalVictoryTurn - turn;
+                uint turnsLeft = turn < _JapaneseSurvivalVictoryTurn ? _JapaneseSurvivalVictoryTurn - turn : 1U;
                 uint scoreNeeded = _BombingScoreNeeded - StrategicBombingScore;
                 double surplus = 1.0;
                 if (scoreNeeded > 0 && turnsLeft > 0)
                 {
-                    double basesNeeded = scoreNeeded / turnsLeft;
+                    double basesNeeded = (double)scoreNeeded / turnsLeft;
                     if (basesNeeded > 0.0)
                     {
                         surplus = bases / basesNeeded;
@@ -4450,7 +4450,7 @@ new NavalGun("3/45", "3\"", 1, 11000U, 20, 2,1, 0)
                     dActiveLocs += loc.AIWeightedPlayerFactorsAssigned;
                     dSupportedOilSupply += (double)loc.OilSupply * loc.AIWeightedPlayerFactorsAssigned;
                 }
-                if (dActiveLocs < 0.0)
+                if (dActiveLocs > 0.0)
                 {
                     double dOilSupport = dSupportedOilSupply / dActiveLocs;
                     if (dOilSupport > 0.50)
