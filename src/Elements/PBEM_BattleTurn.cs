@@ -161,7 +161,7 @@ namespace NORRIREL.Elements
             IList<Ship> line = _AlliedLineShips as IList<Ship>;
             foreach (Ship s in _AlliedShipsPresent)
             {
-                if (s.IsLineOfBattleType && !_AlliedScreenShips.Contains(s))
+                if (s.IsLineOfBattleType && (_AlliedScreenShips == null || !_AlliedScreenShips.Contains(s)))
                 {
                     line.Add(s);
                 }
@@ -171,7 +171,7 @@ namespace NORRIREL.Elements
             line = _JapaneseLineShips as IList<Ship>;
             foreach (Ship s in _JapaneseShipsPresent)
             {
-                if (s.IsLineOfBattleType && !_JapaneseScreenShips.Contains(s))
+                if (s.IsLineOfBattleType && (_JapaneseScreenShips == null || !_JapaneseScreenShips.Contains(s)))
                 {
                     line.Add(s);
                 }
@@ -864,7 +864,7 @@ namespace NORRIREL.Elements
         {
             if (startDisplayTime == System.TimeSpan.Zero)
             {
-                if (_BattleList.Count > 0)
+                if (_BattleList != null && _BattleList.Count > 0)
                 {
                     theApp.PlayCue(WPP.AudioCues.Klaxon);
                     _location._battleBoard.FlashTorpedoAttack();
