@@ -257,7 +257,7 @@ namespace NORRIREL.Engine.Resolution
             successProb /= 1000;
             successProb *= FiringShip.CombatEfficiency;
 
-            uint numFires = (uint)(10 * guns.ROF * numGuns);
+            uint numFires = (guns != null) ? (uint)(10 * guns.ROF * numGuns) : 0;
             uint uiResult = 0;
             for (int i = 0; i < (int)numFires; i++)
             {
@@ -330,7 +330,7 @@ namespace NORRIREL.Engine.Resolution
                     TargetShip.DisplayButton.UpdateDamageRecapDisplay();
                     TargetShip.DisplayButton.UpdateDisplay();
                 }
-                if (TargetShip._battleLink != null)
+                if (TargetShip._battleLink != null && FiringShip != null && FiringShip.MainGunType != null)
                 {
                     if (FiringShip.MainGunType.Damage >= 5)
                     {
