@@ -52,7 +52,10 @@ namespace NORRIREL.Elements
             }
             set
             {
-                squadrons.Add((AirSquadron)value);
+                if (index >= 0 && index < squadrons.Count)
+                    squadrons[index] = (AirSquadron)value;
+                else
+                    squadrons.Add((AirSquadron)value);
             }
         }
 
