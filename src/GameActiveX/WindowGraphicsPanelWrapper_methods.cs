@@ -170,7 +170,7 @@ namespace NORRIREL
                     StorageDevice device = Guide.EndShowStorageDeviceSelector(_gameStorageResult);
 
                     // you should always check the IsConnected property before trying to use the device
-                    if (device.IsConnected)
+                    if (device != null && device.IsConnected)
                     {
                         ReturnStorageForGame(device);
                     }
@@ -614,6 +614,7 @@ namespace NORRIREL
                     {
                         curState.OpenStackedPanel(msgBox);
                     }
+                    return;
                 }
                 if (_activeGame != null && _activeGame.PBEM_Game && CurMode != Mode.EndGame)
                 {

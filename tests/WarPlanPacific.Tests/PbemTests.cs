@@ -117,5 +117,18 @@ namespace WarPlanPacific.Tests
             Assert.Equal(sides.Japan, _f.Game.ActiveGame.PlayingSide);
             Assert.IsType<MapBoard>(_f.CurState);
         }
+
+        [Fact]
+        public void PbemSaveThatFailsKeepsTheGameForTheSameSide()
+        {
+            _f.Game.StartNewPBEMGame(sides.Allies, null);
+            _f.Frames(1);
+            GameNode game = _f.Game.ActiveGame;
+            _f.Game.SavePBEMGame();
+            _f.Game.SaveCurrentGame(Path.Combine(_f.DataHome, "no such folder", "turn.wpp"));
+            Assert.Same(game, _f.Game.ActiveGame);
+            Assert.Equal(sides.Allies, game.PBEM_SideCanOpen);
+            Assert.Equal("Error Saving Game!", Assert.IsType<MessageBoxPanel>(_f.TopPanel)._MsgBoxTitle);
+        }
     }
 }
