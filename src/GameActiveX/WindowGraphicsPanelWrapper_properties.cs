@@ -477,6 +477,7 @@ namespace NORRIREL
             {
                 stream.Seek(0, SeekOrigin.Begin);
                 _activeGame = LoadGameFromStream(stream, bIsEncrypted, password, salt);
+                bTryLoad = false;
                 if (_activeGame != null)
                 {
                     FinishLoadLocalGame(sFullPath);
@@ -1158,7 +1159,7 @@ namespace NORRIREL
             get
             {
                 ResolutionStep rs = ActiveGame.CurStep;
-                if (rs != null)
+                if (rs != null && rs._location != null)
                 {
                     return rs._location._battleBoard;
                 }
