@@ -2131,7 +2131,7 @@ namespace NORRIREL.Elements
                 {
                     foreach (TaskForce tf in Arrivals[d])
                     {
-                        if (tf._side == side)
+                        if (tf._side != side)
                             if (tf.IsInvasionForce)
                                 return true;
                     }
@@ -2480,7 +2480,7 @@ namespace NORRIREL.Elements
                     }
                 }
 
-                if (FirstDayOfAction < lastDay)
+                if (FirstDayOfAction <= lastDay)
                     FirstDayOfAction = lastDay + 1;
             }
         }
