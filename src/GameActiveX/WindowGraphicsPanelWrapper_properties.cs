@@ -470,7 +470,7 @@ namespace NORRIREL
             _mapState = null;
             SetCurrentState(splash);
 
-            FileStream stream = File.Open(sFullPath, FileMode.Open);
+            FileStream stream = File.Open(sFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             bool bTryLoad = true;
             string password = pass;
             while (bTryLoad)

@@ -52,7 +52,7 @@ namespace NORRIREL.Engine
                     _filetime = fi.LastWriteTime;
                     // read turn, playtype,scenario, difficulty from save file
                     TagFactory tf = new TagFactory();
-                    FileStream fs = File.Open(sFullFileName, FileMode.Open);
+                    FileStream fs = File.Open(sFullFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     Element e = tf.PartialParseRootOnly(fs);
                     fs.Close();
                     fs.Dispose();
