@@ -434,9 +434,9 @@ namespace NORRIREL.Elements
                     {
                         TFloc.shipGroupsForces.Remove(this);
                     }
+                    this.TFloc = value;
                     if (value != null)
                     {
-                        this.TFloc = value;
                         this.TFloc.shipGroupsForces.Add(this);
                         this.locName = TFloc.name;
                         if (this.IsInPortList())
@@ -553,17 +553,17 @@ namespace NORRIREL.Elements
                     }
 
                     // if we're invading or raiding, then decrement target count
-                    if (this.mission == MissionType.Invade)
+                    if (this._dest != null && this.mission == MissionType.Invade)
                     {
-                        this.destination.DecrementInvasionTarget();
+                        this._dest.DecrementInvasionTarget();
                     }
-                    else if (this.mission == MissionType.Raid)
+                    else if (this._dest != null && this.mission == MissionType.Raid)
                     {
-                        this.destination.DecrementRaidTarget();
+                        this._dest.DecrementRaidTarget();
                     }
-                    else if (this.mission == MissionType.Patrol)
+                    else if (this._dest != null && this.mission == MissionType.Patrol)
                     {
-                        this.destination.PatrolTarget -= (UInt16)this.AIShipValue();
+                        this._dest.PatrolTarget -= (UInt16)this.AIShipValue();
                     }
                 }
 
@@ -578,17 +578,17 @@ namespace NORRIREL.Elements
                     this._playerAssignedMissionThisTurn = true;
                 }
 
-                if (this.mission == MissionType.Invade)
+                if (this._dest != null && this.mission == MissionType.Invade)
                 {
-                    this.destination.InvasionTarget++;
+                    this._dest.InvasionTarget++;
                 }
-                else if (this.mission == MissionType.Raid)
+                else if (this._dest != null && this.mission == MissionType.Raid)
                 {
-                    this.destination.RaidTarget++;
+                    this._dest.RaidTarget++;
                 }
-                else if (this.mission == MissionType.Patrol)
+                else if (this._dest != null && this.mission == MissionType.Patrol)
                 {
-                    this.destination.PatrolTarget += (UInt16)this.AIShipValue();
+                    this._dest.PatrolTarget += (UInt16)this.AIShipValue();
                 }
             }
         }
@@ -615,11 +615,27 @@ namespace NORRIREL.Elements
             {
                 // set the ReactionArrivalDay based on current day at reaction location + reaction delay
                 this.ReactionArrivalDay = this._reactionDestination.CurrentDayOfAction + this.ReactionDays;
-                this._dest.RemoveTFFromArrivals(this as TaskForce);
+                if (this._dest != null)
+                {
+                    if (this.mission == MissionType.Invade)
+                    {
+                        this._dest.DecrementInvasionTarget();
+                    }
+                    else if (this.mission == MissionType.Raid)
+                    {
+                        this._dest.DecrementRaidTarget();
+                    }
+                    else if (this.mission == MissionType.Patrol)
+                    {
+                        this._dest.PatrolTarget -= (UInt16)this.AIShipValue();
+                    }
+                    this._dest.RemoveTFFromArrivals(this as TaskForce);
+                }
                 this._reactionDestination.AddTFToArrivalsForDay(this as TaskForce, this.ReactionArrivalDay);
                 this._dest = this._reactionDestination;
                 this._reactionDestination = null;
                 this.mission = MissionType.Patrol;
+                this._dest.PatrolTarget += (UInt16)this.AIShipValue();
                 double fEffectPenalty = 1.00;
                 for (int i = 0; i < this.ReactionDays; i++)
                 {
