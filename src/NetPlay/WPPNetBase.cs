@@ -141,6 +141,7 @@ namespace NORRIREL.NetPlay
                     // Didn't find the message but our timeout has transpired so we need to make
                     // a request for a resend
                     RequestResendOfMessage(_lastRecSeqID + 1);
+                    _tsLastDequeuMsg = theApp.LastRealTime;
                     msg = null;
                 }
             }
@@ -304,7 +305,8 @@ namespace NORRIREL.NetPlay
                 }
             }
 
-            LogSentMessage(msg);
+            if (msg != null)
+                LogSentMessage(msg);
             return msgOrder;
         }
 
