@@ -205,7 +205,7 @@ namespace NORRIREL.NetPlay
 					{
 						this.AcceptConnection(e.Connection);
 					}
-					else if (_clientEndPoint == e.Connection.RemoteEndpoint)
+					else if (_clientEndPoint.Equals(e.Connection.RemoteEndpoint))
 					{
 						this.AcceptReConnection(e.Connection);
 					}
