@@ -795,6 +795,7 @@ namespace NORRIREL.Engine
                 _selectedGroup = null;
                 _shipGrid.Title = "";
                 _disbandTFButton.Enabled = false;
+                _missionTFButton.Enabled = false;
                 }
 
             // check for freeze
