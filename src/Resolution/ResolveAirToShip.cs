@@ -87,7 +87,7 @@ namespace NORRIREL.Engine.Resolution
                 totalWeight = 0;
                 foreach (Ship ship in targets)
                 {
-                    if (!IncludeShipInTargets(ship)) continue;
+                    if (ship.IsSunk || !IncludeShipInTargets(ship)) continue;
                     totalWeight += ship.AirTargetWeight;
                 }
                 foreach (AirSquadronElement b in bombers)
