@@ -169,5 +169,18 @@ namespace WarPlanPacific.Tests
             Assert.Equal(sides.Japan, tarawa.side);
             Assert.True(gn.children.OfType<BattleReport>().Single(r => r._loc == tarawa)._InvasionSuccessful);
         }
+
+        [Fact]
+        public void AirToAirLossesAreCountedOnceOverTheRoundsOfABattle()
+        {
+            GameNode gn = NewGame(1);
+            var attacker = new AirSquadron(gn, sides.Japan, nationality.IJN, gn.turn, AirSquadron.type.CarrierFighter, 20);
+            var defender = new AirSquadron(gn, sides.Allies, nationality.USN, gn.turn, AirSquadron.type.TorpedoBomber, 20);
+            var battle = new AtABattle(attacker, defender, true);
+            battle.CalcResults(new Random(1));
+            Assert.True(battle.DefendersDestroyed > 0);
+            Assert.Equal(battle.AttackersDestroyed, attacker.PendingLosses);
+            Assert.Equal(battle.DefendersDestroyed, defender.PendingLosses);
+        }
     }
 }

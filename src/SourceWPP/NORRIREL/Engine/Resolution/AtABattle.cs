@@ -163,7 +163,7 @@ namespace NORRIREL.Engine.Resolution
 
                 if (_defenderIsCAP)
                 {
-                    if (Attacker._side == sides.Allies)
+                    if ((Attacker != null ? Attacker._side : AttackerSide) == sides.Allies)
                     {
                         srchAtk = battleTurn._AlliedAirSquadronsStrike;
                         srchDef = battleTurn._JapaneseAirSquadronsCAP;
@@ -176,7 +176,7 @@ namespace NORRIREL.Engine.Resolution
                 }
                 else
                 {
-                    if (Attacker._side == sides.Allies)
+                    if ((Attacker != null ? Attacker._side : AttackerSide) == sides.Allies)
                     {
                         srchAtk = battleTurn._AlliedAirSquadronsCAP;
                         srchDef = battleTurn._JapaneseAirSquadronsStrike;
@@ -301,6 +301,8 @@ namespace NORRIREL.Engine.Resolution
 
             if (AttackerCount > 0 && DefenderCount > 0)
             {
+                uint prevAttackersDestroyed = AttackersDestroyed;
+                uint prevDefendersDestroyed = DefendersDestroyed;
                 double DefProb = ((double)Attacker._attack / (double)Defender._defense);
                 double AtkProb = ((double)Defender._attack / (double)Attacker._defense);
 
@@ -320,8 +322,8 @@ namespace NORRIREL.Engine.Resolution
                     }
                 }
 
-                Attacker.PendingLosses += AttackersDestroyed;
-                Defender.PendingLosses += DefendersDestroyed;
+                Attacker.PendingLosses += AttackersDestroyed - prevAttackersDestroyed;
+                Defender.PendingLosses += DefendersDestroyed - prevDefendersDestroyed;
             }
         }
     }
