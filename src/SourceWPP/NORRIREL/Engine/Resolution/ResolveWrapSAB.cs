@@ -440,12 +440,14 @@ namespace NORRIREL.Engine.Resolution
             {
                 if (_roundNumber < 3 && AreShipsStillPresent())
                 {
+                    bool bTorpedoAttack = !_IJNTorpedoesFired
+                        && _gameNode.rand.NextDouble() < ((_roundNumber + 1) * .40);
+
                     ResolveSurfaceAction rsa = new ResolveSurfaceAction(_gameNode, _location,
-                        _dayOfAction, _roundNumber + 1, _IJNTorpedoesFired);
+                        _dayOfAction, _roundNumber + 1, _IJNTorpedoesFired || bTorpedoAttack);
                     _gameNode.PushResolutionStep(rsa);
 
-                    if (!_IJNTorpedoesFired
-                        && _gameNode.rand.NextDouble() < ((_roundNumber + 1) * .40))
+                    if (bTorpedoAttack)
                     {
                         ResolveWrapSAB newWrap = new ResolveWrapSAB(_gameNode, _location, _dayOfAction,
                             _roundNumber, true);
