@@ -1102,11 +1102,11 @@ namespace NORRIREL.AI
                         {
                             toRemove.Add(ship);
                         }
-                        else if (uNumBigFlattopsAboard >= maxKBSize)
+                        else if (ship.IsCarrier && (uNumBigFlattopsAboard >= maxKBSize))
                         {
                             toRemove.Add(ship);
                         }
-                        else
+                        else if (ship.IsCarrier)
                         {
                             uNumBigFlattopsAboard++;
                         }
@@ -1853,7 +1853,7 @@ namespace NORRIREL.AI
                 {
                     dFriendlyAirFactors = KidoButaiAirFactorsAvailableAt(locSrc) + locSrc.AvailableCarrierForces();
                     if (((locSrc._availableLST > 0) || (!bRequireTransports)) &&
-                        ((dFriendlyAirFactors >= 0) || (dRequiredCarrierFactors == 0)))
+                        ((dFriendlyAirFactors >= dRequiredCarrierFactors) || (dRequiredCarrierFactors == 0)))
                     {
                         double dFriendlyForces = KidoButaiTotalFactorsAvailableAt(locSrc);
                         if (bIncludeHeavies)
