@@ -262,7 +262,10 @@ namespace NORRIREL.Engine.Resolution
 
                 battleTurn._distOfAttackers = _location.CurrentDistanceOfAttackers;
                 battleTurn._distOfDefenders = _location.CurrentDistanceOfDefenders;
-                _location._currentPBEMBattle.AddBattleTurn(battleTurn);
+                if (_location._currentPBEMBattle != null)
+                {
+                    _location._currentPBEMBattle.AddBattleTurn(battleTurn);
+                }
                 battleTurn.CreateSnapshotsForAllParticpants();
             }
 
@@ -383,7 +386,10 @@ namespace NORRIREL.Engine.Resolution
 
                             _location.InvasionProgress += _troopsFetched;
 
-                            _bInvasionSuccessful = false;
+                            if (!IsNetClient)
+                            {
+                                _bInvasionSuccessful = false;
+                            }
                             for (int i = 0; i < invasionRepeatCounter; ++i)
                             {
                                 _bInvasionSuccessful |= IsInvasionForSuccessful();
