@@ -121,6 +121,10 @@ namespace NORRIREL.Engine
             foreach (string fullPath in unsortedList)
             {
                 DateTime time = Directory.GetLastWriteTimeUtc(fullPath);
+                while (sortedList.ContainsKey(time))
+                {
+                    time = time.AddTicks(1);
+                }
                 sortedList.Add(time, fullPath);
             }
             IList<string> vals = sortedList.Values;
@@ -578,7 +582,13 @@ namespace NORRIREL.Engine
                 string targetDirString = targetDir._fullFilePath;
 
                 string destFile = Path.Combine(targetDirString, sourceFileNameOnly);
-                File.Move(sourceFile._fullFilePath, destFile);
+                try
+                {
+                    File.Move(sourceFile._fullFilePath, destFile);
+                }
+                catch (IOException)
+                {
+                }
                 EnumerateFiles();
             }
         }
