@@ -348,6 +348,8 @@ namespace NORRIREL.Parser
                             {
                                 HandleAttributes(e);
                                 AddToTree(e);
+                                reader.Close();
+                                reader = null;
                                 return e;
                             }
                             break;
