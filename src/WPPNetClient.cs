@@ -850,6 +850,7 @@ namespace NORRIREL.NetPlay
             if (_netStateBeforeLostConnection != NetworkClientState.None)
             {
                 NetState = _netStateBeforeLostConnection;
+                _netStateBeforeLostConnection = NetworkClientState.None;
 
                 SendLastMessageIDReceived();
             }
