@@ -30,6 +30,7 @@ namespace NORRIREL.Disp
                 if (tsTimeLast.TotalMilliseconds - dLastKeystrokeProcessed > KeyRepeatDelay)
                 {
                     oldKeyboardState = new KeyboardState(); // force full "press" event for keyboard init
+                    dLastKeystrokeProcessed = tsTimeLast.TotalMilliseconds;
                 }
             }
 
