@@ -124,7 +124,8 @@ namespace NORRIREL.Disp
             {
                 if (_picture != null)
                 {
-                    spriteBatch.Draw(_picture, _preRotationRect, null, _textColor, (float)_angle, _fromMid, SpriteEffects.None, 0.5f);
+                    Rectangle sourceRect = new Rectangle(0, _pictureSize.Y * Math.Min(_hightlightLevel, 1), _pictureSize.X, _pictureSize.Y);
+                    spriteBatch.Draw(_picture, _preRotationRect, sourceRect, _textColor, (float)_angle, _fromMid, SpriteEffects.None, 0.5f);
                 }
                 DrawChildren(spriteBatch, zOrder);
             }
