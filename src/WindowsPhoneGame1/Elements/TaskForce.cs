@@ -920,7 +920,6 @@ namespace NORRIREL.Elements
 
                     if (pathToCheck != null)
                     {
-                        this.location = destination;
                         this.destination = newDest;
                         this.MissionPath = pathToCheck;
                         this.Mission = ShipGroup.MissionType.Raid;
