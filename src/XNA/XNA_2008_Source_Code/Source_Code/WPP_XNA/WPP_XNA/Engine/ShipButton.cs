@@ -398,6 +398,7 @@ namespace NORRIREL.Engine
                     {
                         _AircraftDispNode.Text = _ship._battleLink._endingAC + " ac";
                         _AircraftDispNode.DispRect = smallACDispRect;
+                        _AircraftDispNode.IsVisible = true;
                     }
                     else if (_ship.NumMainGuns > 0)
                     {
