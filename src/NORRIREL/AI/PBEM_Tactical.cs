@@ -381,7 +381,7 @@ namespace NORRIREL.AI
                     numdefCAP = 0;
                 else
                 {
-                    for (int temp33 = 0; temp33 < attackingCAP.Count; temp33++)
+                    for (int i = 0; i < attackingCAP.Count; i++)
                     {
                         if (rand.NextDouble() > 0.33)
                             numdefCAP--;
@@ -407,7 +407,7 @@ namespace NORRIREL.AI
                     numattCAP = 0;
                 else
                 {
-                    for (int temp34 = 0; temp34 < defendingCAP.Count; temp34++)
+                    for (int i = 0; i < defendingCAP.Count; i++)
                     {
                         if (rand.NextDouble() > 0.33)
                             numattCAP--;
