@@ -15,7 +15,7 @@ using Xunit.Abstractions;
 
 namespace WarPlanPacific.Tests
 {
-    /// <summary>Turn resolution (issue 7): a turn fought through the real queue, and the rules
+    /// <summary>Turn resolution: a turn fought through the real queue, and the rules
     /// PrepDay, WrapDay and ResolveInvasion rest on. Turn 1 of the standard scenario played as Japan:
     /// the Allied forces are frozen by the surprise, so only the locations ordered here see action.</summary>
     [Collection("Game")]
