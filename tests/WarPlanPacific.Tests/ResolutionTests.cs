@@ -170,6 +170,51 @@ namespace WarPlanPacific.Tests
             Assert.True(gn.children.OfType<BattleReport>().Single(r => r._loc == tarawa)._InvasionSuccessful);
         }
 
+        /// <summary>A landing on an undefended base that the first day's roll fails is tried again on each
+        /// day left, each with its own roll (seed 8: the first roll, 0.93, is above the 0.4 the troops give).</summary>
+        [Fact]
+        public void UndefendedBaseFallsToALaterLandingWhenTheFirstFails()
+        {
+            GameNode gn = NewGame(8);
+            Location tarawa = Loc(gn, "Tarawa");
+            Ship snlf = gn.GetOOB(sides.Japan).children.OfType<Ship>().First(s => s.Type == Ship.type.LST && s.locName == "Kwajalein");
+            snlf.currentGroup.Remove(snlf);
+            gn.GetOOB(sides.Japan).taskForces.First(t => t.name == "4th Fleet").Add(snlf);
+            snlf.TroopStrength = 28;
+            Order(gn, "4th Fleet", tarawa, ShipGroup.MissionType.Invade);
+
+            ResolveTurn(gn, l => Location.ActionDecision.close);
+
+            Assert.Equal(sides.Japan, tarawa.side);
+        }
+
+        /// <summary>Ships counted present at a base: cleared when the day's arrivals are, and those of a side
+        /// left with nothing but critically damaged ships go down with the ones already sunk.</summary>
+        [Fact]
+        public void ShipsPresentAreCountedAfterClearingAndSinking()
+        {
+            GameNode gn = NewGame(1);
+            Location pearl = Loc(gn, "Hawaiian Is");
+            List<Ship> fleet = gn.GetOOB(sides.Allies).taskForces.First(t => t.name == "TF-8").Select(s => s).ToList();
+            ICollection<Ship> present = pearl.AlliedShipsPresent;
+            foreach (Ship s in fleet) present.Add(s);
+            Assert.NotEqual(0u, pearl.AlliedShipsPresent.NumShips);
+            pearl.ClearArrivals();
+            Assert.Equal(0u, pearl.AlliedShipsPresent.NumShips);
+            Assert.Equal(0, pearl.AlliedShipsPresent.NumCarriers);
+
+            foreach (Ship s in fleet) { present.Add(s); s.Damage = s.Tonnage * 9 / 10; }
+            fleet[1].Damage = 0;
+            var step = new PrepDay(gn, pearl, 1);
+            step.CheckForSunkenShips(sides.Allies);
+            Assert.DoesNotContain(fleet, s => s.IsSunk);
+
+            fleet[1].Damage = fleet[1].Tonnage * 2;
+            step.CheckForSunkenShips(sides.Allies);
+            Assert.All(fleet, s => Assert.True(s.IsSunk));
+            Assert.Equal(0u, pearl.AlliedShipsPresent.NumShips);
+        }
+
         [Fact]
         public void AirToAirLossesAreCountedOnceOverTheRoundsOfABattle()
         {

@@ -274,6 +274,7 @@ namespace NORRIREL.Elements
         {
             ships.Clear();
             this.Nationality = nationality.None;
+            CalcNumShipTypes();
         }
         int IList<Ship>.IndexOf(Ship xShip)
         {

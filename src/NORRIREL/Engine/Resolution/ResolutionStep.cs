@@ -461,6 +461,13 @@ namespace NORRIREL.Engine.Resolution
                     sunkList.Add(ship);
                 }
             }
+            foreach (Ship ship in sunkList)
+            {
+                if (!ship.IsSunk)
+                {
+                    ship.Damage = ship.Tonnage;
+                }
+            }
             _location.RefreshForceCounts();
         }
         public virtual IList<Battle> GetBattleList()

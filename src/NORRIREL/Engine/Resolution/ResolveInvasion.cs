@@ -392,6 +392,10 @@ namespace NORRIREL.Engine.Resolution
                             }
                             for (int i = 0; i < invasionRepeatCounter; ++i)
                             {
+                                if (i > 0)
+                                {
+                                    _invasionCheck = _gameNode.rand.NextDouble();
+                                }
                                 _bInvasionSuccessful |= IsInvasionForSuccessful();
                             }
 
