@@ -41,6 +41,30 @@ namespace WarPlanPacific.Tests
             Assert.Contains(gn.GetLocationList(), loc => loc.AIScoreForSide(ai) > 0);
         }
 
+        /// <summary>Each further task force of an operation is asked only for what the operation still
+        /// wants: without air cover, it ends above its goal by less than one ship (seed 1: Japan's first
+        /// turn sends two task forces to Iwo Jima).</summary>
+        [Fact]
+        public void OperationTaskForcesTogetherStopAtTheirGoal()
+        {
+            _f.Game.StartNewLocalGame(sides.Allies, null);
+            GameNode gn = _f.Game.ActiveGame;
+            gn.rand = new System.Random(1);
+            gn._firstTurnIJNSurprise = 0;
+
+            gn.ResolveTurn();
+
+            List<AIOperation> ops = gn.GetLocationList().Select(l => l._AIOperation)
+                .Where(op => Priv.Get<List<TaskForce>>(op, "taskForceList").Count > 1 && op._AirFactorsAssigned == 0).ToList();
+            Assert.NotEmpty(ops);
+            foreach (AIOperation op in ops)
+            {
+                double largest = Priv.Get<List<TaskForce>>(op, "taskForceList").SelectMany(tf => tf).Max(s => s.AIValue);
+                Assert.True(op._TotalForcesAssigned - op._TotalForcesDesired < largest,
+                    $"{op.locTarget.name}: {op._TotalForcesAssigned} for {op._TotalForcesDesired}");
+            }
+        }
+
         /// <summary>A goal scores only its own locations, at full weight while it still needs them
         /// and at half weight once its side holds enough.</summary>
         [Fact]

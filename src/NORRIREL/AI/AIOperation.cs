@@ -733,7 +733,7 @@ namespace NORRIREL.AI
                 Location loc = _bestSourceForOperation[i];
                 if (loc != null)
                 {
-                    tf = GetTaskForce(loc, _TotalForcesDesired, dAirFactorsDesired, (dAirFactorsDesired > _AirFactorsAssigned), bHeaviesWanted, (_TransportsAssigned < _TransportsNeeded));
+                    tf = GetTaskForce(loc, _TotalForcesDesired - _TotalForcesAssigned, dAirFactorsDesired - _AirFactorsAssigned, (dAirFactorsDesired > _AirFactorsAssigned), bHeaviesWanted, (_TransportsAssigned < _TransportsNeeded));
                     AssignTFToOperation(tf, locSrcForTransports, bSortHeavies);
                 }
             }
@@ -769,7 +769,7 @@ namespace NORRIREL.AI
                 Location loc = _bestSourceForOperation[i];
                 if (loc != null)
                 {
-                    tf = GetTaskForce(loc, _TotalForcesDesired, dAirFactorsDesired, (dAirFactorsDesired > _AirFactorsAssigned), bHeaviesWanted, (_TransportsAssigned < _TransportsNeeded));
+                    tf = GetTaskForce(loc, _TotalForcesDesired - _TotalForcesAssigned, dAirFactorsDesired - _AirFactorsAssigned, (dAirFactorsDesired > _AirFactorsAssigned), bHeaviesWanted, (_TransportsAssigned < _TransportsNeeded));
                     AssignTFToOperation(tf, locTarget, false);
                 }
             }
