@@ -74,5 +74,25 @@ namespace WarPlanPacific.Tests
             _f.Game.LoadLocalGame(path, false, "", 0);
             Assert.Equal(2.5, _f.Game.ActiveGame.GetLocationList().GetLocationByName("Hawaiian Is").dAttackerBearing);
         }
+
+        /// <summary>The binary form a network host sends keeps a PBEM-retired LST out of play.</summary>
+        [Fact]
+        public void GameSentInBinaryKeepsAnInactiveShipOutOfPortsAndTaskForces()
+        {
+            _f.Game.StartNewLocalGame(sides.Japan, null);
+            GameNode gn = _f.Game.ActiveGame;
+            Ship lst = gn.GetOOB(sides.Japan).children.OfType<Ship>().First(s => s.Type == Ship.type.LST && s.currentGroup != null);
+            lst.currentGroup.Remove(lst);
+            lst._isInactive = true;
+            var stream = new MemoryStream();
+            gn.WriteToBinaryStream(stream);
+            stream.Seek(0, SeekOrigin.Begin);
+
+            var copy = Assert.IsType<GameNode>(new TagFactory().ParseBinaryStream(stream));
+            copy.PostProcess();
+            Ship sent = copy.GetOOB(sides.Japan).children.OfType<Ship>().Single(s => s.name == lst.name);
+            Assert.True(sent._isInactive);
+            Assert.Null(sent.currentGroup);
+        }
     }
 }

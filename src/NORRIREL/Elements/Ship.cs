@@ -587,6 +587,7 @@ namespace NORRIREL.Elements
 
             writer.Write((UInt16)_gridAssignment);
             writer.Write(_isFrozen);
+            writer.Write(_isInactive);
         }
 
         protected override void ReadAttributes(BinaryReader reader)
@@ -634,6 +635,7 @@ namespace NORRIREL.Elements
             }
             _gridAssignment = (ShipGrid.type)reader.ReadUInt16();
             _isFrozen = reader.ReadBoolean();
+            _isInactive = reader.ReadBoolean();
         }
         
         /// <summary>
