@@ -195,7 +195,7 @@ namespace WarPlanPacific.Tests
         {
             GameNode gn = NewGame(1);
             Location pearl = Loc(gn, "Hawaiian Is");
-            List<Ship> fleet = gn.GetOOB(sides.Allies).taskForces.First(t => t.name == "TF-8").Select(s => s).ToList();
+            List<Ship> fleet = gn.GetOOB(sides.Allies).taskForces.First(t => t.name == "TF-8").Select(s => s).ToList();   // Select: ShipGroup has no CopyTo
             ICollection<Ship> present = pearl.AlliedShipsPresent;
             foreach (Ship s in fleet) present.Add(s);
             Assert.NotEqual(0u, pearl.AlliedShipsPresent.NumShips);
